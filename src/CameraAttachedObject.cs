@@ -6,6 +6,7 @@ using System.Reflection;
 using Engine.EntitySystem;
 using Engine.FileSystem;
 using Engine.MathEx;
+using Engine.Utils;
 using Engine.Renderer;
 
 namespace Engine.MapSystem

@@ -114,8 +114,8 @@ namespace Engine.MapSystem
 				set { forceMaterial = value; }
 			}
 
-			RenderQueueGroups renderQueueGroup = RenderQueueGroups.RenderQueueGroup50;
-			[DefaultValue( RenderQueueGroups.RenderQueueGroup50 )]
+			RenderQueueGroups renderQueueGroup = RenderQueueGroups.RenderQueue_50;
+			[DefaultValue( RenderQueueGroups.RenderQueue_50 )]
 			public RenderQueueGroups RenderQueueGroup
 			{
 				get { return renderQueueGroup; }
@@ -194,7 +194,7 @@ namespace Engine.MapSystem
 					block.SetAttribute( "forceMaterial", forceMaterial );
 
 				//render queue group
-				if( renderQueueGroup != RenderQueueGroups.RenderQueueGroup50 )
+				if( renderQueueGroup != RenderQueueGroups.RenderQueue_50 )
 					block.SetAttribute( "renderQueueGroup", renderQueueGroup.ToString() );
 
 				//this is sky geometry

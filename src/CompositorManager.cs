@@ -354,9 +354,9 @@ namespace Engine.MapSystem
 			Set<Camera> cameras = new Set<Camera>( SceneManager.Instance.Cameras.Count );
 			foreach( Camera camera in SceneManager.Instance.Cameras )
 			{
-				// Only visible, undisposed cameras with the GameIndirectly purpose are affected;
+				// Only visible, undisposed cameras with the MainCamera purpose are affected;
 				// editor and other cameras are left alone.
-				if( !camera.IsDisposed() && camera.Visible && camera.Purpose == Camera.Purposes.GameIndirectly )
+				if( !camera.IsDisposed() && camera.Visible && camera.Purpose == Camera.Purposes.MainCamera )
 					cameras.Add( camera );
 			}
 

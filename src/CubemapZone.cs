@@ -489,7 +489,7 @@ namespace Engine.MapSystem
 		/// </summary>
 		protected virtual void OnBeforeCubemapUpdate()
 		{
-			Map.Instance.UpdatePhysicsTransforms( true );
+			Map.Instance.SetCubemapGenerationMode( true );
 
 			if( BeforeCubemapUpdate != null )
 				BeforeCubemapUpdate( this );
@@ -573,7 +573,7 @@ namespace Engine.MapSystem
 			if( AfterCubemapUpdate != null )
 				AfterCubemapUpdate( this );
 
-			Map.Instance.UpdatePhysicsTransforms( false );
+			Map.Instance.SetCubemapGenerationMode( false );
 		}
 
 		public void NeedUpdateTexture()

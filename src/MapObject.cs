@@ -70,7 +70,7 @@ namespace Engine.MapSystem
 		internal MapObject attachedMapObjectParent;
 		internal Joint attachedMapObjectParentJoint;
 
-		MapObjectSyncedPropertyValue[] typeAttachedObjectsFromMap;
+		MapGeometry.TextBlockFilter[] typeAttachedObjectsFromMap;
 
 		static MapObjectAttachedMesh.MeshBoneSlot[] emptyMeshBoneSlotsArray = new MapObjectAttachedMesh.MeshBoneSlot[ 0 ];
 		internal Dictionary<string, MapObjectAttachedMesh.MeshBoneSlot> attachedMeshesBoneSlots;
@@ -87,7 +87,7 @@ namespace Engine.MapSystem
 		[DefaultValue( EditorAlignmentMethods.None )]
 		EditorAlignmentMethods editorAlignmentMethod = EditorAlignmentMethods.None;
 
-		_SceneObjectData sceneData = new _SceneObjectData( _SceneObjectGroups.Normal );
+		_SceneObjectData sceneData = new _SceneObjectData( _SceneObjectGroups.MapObject );
 
 		//Client->Server
 		internal uint[] typeAttachedObjectsNetworkUIN;
@@ -159,7 +159,7 @@ namespace Engine.MapSystem
 				// Saved values are matched to type attached objects by position, so the nth child
 				// block belongs to the nth type entry. Missing blocks leave a null entry and extra
 				// blocks are ignored.
-				typeAttachedObjectsFromMap = new MapObjectSyncedPropertyValue[ Type.AttachedObjects.Length ];
+				typeAttachedObjectsFromMap = new MapGeometry.TextBlockFilter[ Type.AttachedObjects.Length ];
 
 				for( int n = 0; n < typeAttachedObjectsFromMap.Length; n++ )
 				{
@@ -170,17 +170,17 @@ namespace Engine.MapSystem
 
 					if( typeBlock != null )
 					{
-						MapObjectSyncedPropertyValue value = null;
+						MapGeometry.TextBlockFilter value = null;
 						ConstructorInfo ctor = typeObject.ClassItem.propertyValueConstructor;
 						if( ctor != null )
-							value = (MapObjectSyncedPropertyValue)ctor.Invoke( null );
+							value = (MapGeometry.TextBlockFilter)ctor.Invoke( null );
 
 						if( value != null )
 						{
 							typeAttachedObjectsFromMap[ n ] = value;
 
 							// A value that fails to load fails the whole object load.
-							if( !value.Load( typeBlock ) )
+							if( !value.Accept( typeBlock ) )
 								return false;
 						}
 					}
@@ -197,7 +197,7 @@ namespace Engine.MapSystem
 			// Only a non-root layer is written; on load an absent attribute leaves the root layer
 			// from the constructor.
 			if( editorLayer != Map.Instance.RootEditorLayer )
-				block.SetAttribute( "editorLayer", editorLayer.GetPathname() );
+				block.SetAttribute( "editorLayer", editorLayer.GetFullPath() );
 
 			//type attachedObject
 			bool saveTypeAttachedObjectsToMap = false;
@@ -221,7 +221,7 @@ namespace Engine.MapSystem
 					if( attachedObject.TypeObject != null )
 					{
 						TextBlock itemBlock = tao.AddChild( "item" );
-						attachedObject.Save( itemBlock );
+						attachedObject.OnSave( itemBlock );
 					}
 				}
 			}
@@ -480,12 +480,12 @@ namespace Engine.MapSystem
 			scale = scl;
 
 			foreach( MapObjectAttachedObject o in attachedObjects )
-				o.OnOwnerSetTransform();
+				o.TransformChanged();
 
 			InternalCalculateMapBounds();
 
 			if( __mapRegistered )
-				Map.Instance.Internal_UpdateObjectBounds( this );
+				Map.Instance.NodeChangedCall( this );
 
 			if( transformChange != null )
 				transformChange( this );
@@ -502,7 +502,7 @@ namespace Engine.MapSystem
 				if( __postCreated )
 				{
 					foreach( MapObjectAttachedObject attachedObject in attachedObjects )
-						attachedObject.OnOwnerSetOldTransform();
+						attachedObject.UpdateAttachedObjectsBefore();
 				}
 			}
 		}
@@ -518,7 +518,7 @@ namespace Engine.MapSystem
 				if( __postCreated )
 				{
 					foreach( MapObjectAttachedObject attachedObject in attachedObjects )
-						attachedObject.OnOwnerSetOldTransform();
+						attachedObject.UpdateAttachedObjectsBefore();
 				}
 			}
 		}
@@ -534,7 +534,7 @@ namespace Engine.MapSystem
 				if( __postCreated )
 				{
 					foreach( MapObjectAttachedObject attachedObject in attachedObjects )
-						attachedObject.OnOwnerSetOldTransform();
+						attachedObject.UpdateAttachedObjectsBefore();
 				}
 			}
 		}
@@ -553,7 +553,7 @@ namespace Engine.MapSystem
 			if( __postCreated )
 			{
 				foreach( MapObjectAttachedObject attachedObject in attachedObjects )
-					attachedObject.OnOwnerSetOldTransform();
+					attachedObject.UpdateAttachedObjectsBefore();
 			}
 		}
 
@@ -588,7 +588,7 @@ namespace Engine.MapSystem
 			oldScale = scale;
 
 			foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
-				attachedObject.OnOwnerUpdateOldTransform();
+				attachedObject.UpdateAttachedObjectsBefore();
 		}
 
 		void InternalCalculateMapBounds()
@@ -602,7 +602,7 @@ namespace Engine.MapSystem
 				mapBounds = new Bounds( Position );
 
 			foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
-				attachedObject.OnOwnerAddToBounds( ref mapBounds );
+				attachedObject.SetWorldBoundsToOverallBounds( ref mapBounds );
 
 			OnCalculateMapBounds( ref mapBounds );
 		}
@@ -611,7 +611,7 @@ namespace Engine.MapSystem
 		{
 			InternalCalculateMapBounds();
 			if( __mapRegistered )
-				Map.Instance.Internal_UpdateObjectBounds( this );
+				Map.Instance.NodeChangedCall( this );
 		}
 
 		protected virtual void OnCalculateMapBounds( ref Bounds bounds )
@@ -686,7 +686,7 @@ namespace Engine.MapSystem
 			if( loaded && LoadingTextBlock.IsAttributeExist( "editorLayer" ) )
 			{
 				string pathname = LoadingTextBlock.GetAttribute( "editorLayer" );
-				editorLayer = Map.Instance.GetEditorLayerByPathname( pathname );
+				editorLayer = Map.Instance.GetEditorLayerByName( pathname );
 			}
 
 			if( !physicsModelDynamic )
@@ -724,17 +724,17 @@ namespace Engine.MapSystem
 
 			InternalCalculateMapBounds();
 
-			// The flag is set before Internal_AddObject so that later transform changes update the
+			// The flag is set before NodeAddedCall so that later transform changes update the
 			// map's bounds index.
 			__mapRegistered = true;
-			Map.Instance.Internal_AddObject( this );
+			Map.Instance.NodeAddedCall( this );
 
 			InternalInitLastTickTime();
 
 			//editorSelectable increase
 			if( EditorSelectable )
 			{
-				editorLayer.editorSelectableObjectsCount++;
+				editorLayer.mapObjectCount++;
 
 				if( EntitySystemWorld.Instance.IsEditor() )
 					Visible = editorLayer.Visible;
@@ -769,16 +769,16 @@ namespace Engine.MapSystem
 		{
 			base.OnPostCreate2( loaded );
 
-			//call PosCreate2 for attached objects
+			//call Spawn for attached objects
 			foreach( MapObjectAttachedObject attachedObject in attachedObjects )
-				attachedObject.PostCreate2();
+				attachedObject.Spawn();
 		}
 
 		protected override void OnDestroy()
 		{
 			// Keeps the layer's selectable count balanced with the increment in OnPostCreate.
 			if( EditorSelectable )
-				editorLayer.editorSelectableObjectsCount--;
+				editorLayer.mapObjectCount--;
 
 			//destroy all attached objects
 			while( attachedObjects.Length != 0 )
@@ -800,7 +800,7 @@ namespace Engine.MapSystem
 			}
 
 			if( __mapRegistered )
-				Map.Instance.Internal_RemoveObject( this );
+				Map.Instance.NodeRemovedCall( this );
 
 			if( !physicsModelDynamic )
 			{
@@ -937,10 +937,10 @@ namespace Engine.MapSystem
 			foreach( MapObjectAttachedObject attachedObject in attachedObjects )
 			{
 				//process custom modify commands
-				attachedObject.ProcessModifyCommands();
+				attachedObject.Tick();
 
 				//detach removed objects
-				if( attachedObject.InternalIsRemoved() )
+				if( attachedObject.DestroyByTimeReceived() )
 				{
 					if( removedObjects == null )
 						removedObjects = new List<MapObjectAttachedObject>();
@@ -1057,7 +1057,7 @@ namespace Engine.MapSystem
 
 			//call rendering for attached objects
 			foreach( MapObjectAttachedObject attachedObject in attachedObjects )
-				attachedObject.OnOwnerRenderFrame();
+				attachedObject.UpdatePosition();
 		}
 
 		protected internal override void OnRender( Camera camera )
@@ -1066,7 +1066,7 @@ namespace Engine.MapSystem
 
 			//call rendering for attached objects
 			foreach( MapObjectAttachedObject attachedObject in attachedObjects )
-				attachedObject.OnOwnerRender( camera );
+				attachedObject.NotifyBeforeRendering( camera );
 
 			if( camera.Purpose == Camera.Purposes.MainCamera )
 			{
@@ -1122,10 +1122,10 @@ namespace Engine.MapSystem
 			// The array is replaced by the allocator, so references taken earlier from
 			// AttachedObjects may no longer be current.
 			attachedObjectsAllocator.AddElement( ref attachedObjects, attachedObject );
-			attachedObject.OnAttachedToObject( this );
-			attachedObject.OnOwnerSetTransform();
-			attachedObject.OnOwnerSetOldTransform();
-			attachedObject.OnSetVisibleFromEntityParentChange();
+			attachedObject.SetOwner( this );
+			attachedObject.TransformChanged();
+			attachedObject.UpdateAttachedObjectsBefore();
+			attachedObject.UpdateVisibility();
 
 			OnAttach( attachedObject );
 		}
@@ -1135,7 +1135,7 @@ namespace Engine.MapSystem
 			OnDetach( att );
 
 			//free resources
-			att.OnOwnerDetach( freeResources );
+			att.RemoveOwner( freeResources );
 
 			//remove from array
 			int index = Array.IndexOf<MapObjectAttachedObject>( attachedObjects, att );
@@ -1175,7 +1175,7 @@ namespace Engine.MapSystem
 				return;
 			diePerformed = true;
 
-			type.DieObjects.CreateCreateObjects( this, true );
+			type.DieObjects.CreateObjects( this, true );
 		}
 
 		public event IsAllowToCreateDieObjectDelegate IsAllowToCreateDieObject
@@ -1262,27 +1262,27 @@ namespace Engine.MapSystem
 			{
 				MapObjectTypeAttachedObject typeObject = Type.AttachedObjects[ n ];
 
-				if( !typeObject.IsAutoCreate() )
+				if( !typeObject.OnCreateObjectChecking() )
 					continue;
 
 				if( OnIsNeedToAttachObjectFromType( typeObject ) )
 				{
 					ConstructorInfo ctor = typeObject.ClassItem.constructor;
 
-					MapObjectSyncedPropertyValue value = null;
+					MapGeometry.TextBlockFilter value = null;
 					if( typeAttachedObjectsFromMap != null )
 						value = typeAttachedObjectsFromMap[ n ];
 
 					// Attached objects are built with the constructor taking one bool, passed
 					// false here.
 					MapObjectAttachedObject ao = (MapObjectAttachedObject)ctor.Invoke( new object[] { false } );
-					ao.InternalInit( typeObject, value, this );
+					ao.Attach( typeObject, value, this );
 					Attach( ao );
 				}
 			}
 
 			foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
-				attachedObject.OnCreatedFromParentObject();
+				attachedObject.SetBoneSlotAccordingToReferencedType();
 
 			// Values loaded from the map are used once, during creation, and then released.
 			typeAttachedObjectsFromMap = null;
@@ -1407,7 +1407,7 @@ namespace Engine.MapSystem
 		internal virtual void InternalOnVisibleChange()
 		{
 			foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
-				attachedObject.OnSetVisibleFromEntityParentChange();
+				attachedObject.UpdateVisibility();
 		}
 
 		public event VisibleChangeDelegate VisibleChange
@@ -1427,9 +1427,9 @@ namespace Engine.MapSystem
 
 				filterGroups = value;
 
-				// Each filter group bit is shifted by multiplying it by Filter0's value, then
-				// combined with the Normal group. It may only be set before post-create.
-				sceneData.Groups = (_SceneObjectGroups)( (int)_SceneObjectGroups.Normal | (int)filterGroups * (int)_SceneObjectGroups.Filter0 );
+				// Each filter group bit is shifted up by 3 bits (times 8, as Map's queries do), then
+				// combined with the MapObject group. It may only be set before post-create.
+				sceneData.Groups = (_SceneObjectGroups)( (int)_SceneObjectGroups.MapObject | (int)filterGroups * 8 );
 			}
 		}
 
@@ -1488,10 +1488,10 @@ namespace Engine.MapSystem
 				// The count is moved from the old layer to the new one only after post-create,
 				// since OnPostCreate adds this object to its layer's count.
 				if( IsPostCreated )
-					editorLayer.editorSelectableObjectsCount--;
+					editorLayer.mapObjectCount--;
 				editorLayer = value;
 				if( IsPostCreated )
-					editorLayer.editorSelectableObjectsCount++;
+					editorLayer.mapObjectCount++;
 
 				if( EntitySystemWorld.Instance.IsEditor() )
 					Visible = editorLayer.Visible;
@@ -1653,9 +1653,9 @@ namespace Engine.MapSystem
 				if( IsPostCreated )
 				{
 					if( EditorSelectable )
-						editorLayer.editorSelectableObjectsCount++;
+						editorLayer.mapObjectCount++;
 					else
-						editorLayer.editorSelectableObjectsCount--;
+						editorLayer.mapObjectCount--;
 				}
 			}
 		}
@@ -1725,7 +1725,7 @@ namespace Engine.MapSystem
 			base._OnEditorGetDataForStaticLighting( meshes, meshObjects, errors );
 
 			foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
-				attachedObject._OnEditorGetDataForStaticLighting( meshes, meshObjects, errors );
+				attachedObject.ProcessLightingAndShadows( meshes, meshObjects, errors );
 		}
 
 		protected internal override void _OnEditorApplyDataAfterStaticLightingCalculation( List<StaticLightingManager.CalculationOutputMeshObject> meshObjects )
@@ -1733,7 +1733,7 @@ namespace Engine.MapSystem
 			base._OnEditorApplyDataAfterStaticLightingCalculation( meshObjects );
 
 			foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
-				attachedObject._OnEditorApplyDataAfterStaticLightingCalculation( meshObjects );
+				attachedObject.ApplyStaticLightingAndShadows( meshObjects );
 		}
 
 		protected internal override void _OnEditorStaticLightingEnableChange()
@@ -1814,7 +1814,7 @@ namespace Engine.MapSystem
 
 		protected internal virtual Body OnAttachedMeshLinkBoneToBody( MapObjectAttachedMesh attachedMesh, Bone bone )
 		{
-			return attachedMesh.InternalLinkBoneToBody( bone );
+			return attachedMesh.GetClosestBodyByBone( bone );
 		}
 
 		public static MapObject GetMapObjectBySceneNode( SceneNode sceneNode )

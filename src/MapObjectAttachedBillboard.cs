@@ -45,7 +45,7 @@ namespace Engine.MapSystem
 		}
 
 		/// <summary>
-		/// Entries are added on a camera's first frame and are removed in OnTick once that camera
+		/// Entries are added on a camera's first frame and are removed in Tick once that camera
 		/// is disposed.
 		/// </summary>
 		List<CameraVisibleCheckItem> cameraVisibleCheckItems = new List<CameraVisibleCheckItem>();
@@ -65,9 +65,9 @@ namespace Engine.MapSystem
 		{
 		}
 
-		internal override void OnAttach( MapObjectTypeAttachedObject typeAttachedObject, Metadata.MetadataManager.MetadataSaveContext context, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject typeAttachedObject, MapGeometry.TextBlockFilter context, MapObject owner )
 		{
-			base.OnAttach( typeAttachedObject, context, owner );
+			base.Attach( typeAttachedObject, context, owner );
 
 			MapObjectTypeAttachedBillboard type = (MapObjectTypeAttachedBillboard)typeAttachedObject;
 			color = type.Color;
@@ -224,11 +224,11 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnPostCreate( MapObject owner )
+		internal override void SetOwner( MapObject owner )
 		{
-			base.OnPostCreate( owner );
+			base.SetOwner( owner );
 
-			// When TypeObject is null, OnAttach did not build the billboard, so the same set and
+			// When TypeObject is null, Attach did not build the billboard, so the same set and
 			// node are created here from the current field values.
 			if( TypeObject == null )
 			{
@@ -250,7 +250,7 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnPreDestroy( bool skipRegistrationCheck )
+		internal override void RemoveOwner( bool skipRegistrationCheck )
 		{
 			// The billboard set and the scene node are created together, so a non-null node means
 			// the set exists as well.
@@ -265,12 +265,12 @@ namespace Engine.MapSystem
 				billboardSet = null;
 			}
 
-			base.OnPreDestroy( skipRegistrationCheck );
+			base.RemoveOwner( skipRegistrationCheck );
 		}
 
-		internal override void OnUpdate()
+		internal override void UpdatePosition()
 		{
-			base.OnUpdate();
+			base.UpdatePosition();
 
 			if( sceneNode != null )
 			{
@@ -285,9 +285,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnTick()
+		internal override void Tick()
 		{
-			base.OnTick();
+			base.Tick();
 
 			// Drops entries for disposed cameras. The index steps back after each removal so that
 			// the next item is not skipped.
@@ -302,7 +302,7 @@ namespace Engine.MapSystem
 			}
 
 			// With the camera check on, the fade is handled for each camera in
-			// OnCameraBeginFrameRendering instead of here.
+			// NotifyBeforeRendering instead of here.
 			if( sceneNode != null && !cameraVisibleCheck )
 			{
 				if( fadeVelocity != 0 )
@@ -382,9 +382,9 @@ namespace Engine.MapSystem
 			return newItem;
 		}
 
-		internal override void OnCameraBeginFrameRendering( Camera camera )
+		internal override void NotifyBeforeRendering( Camera camera )
 		{
-			base.OnCameraBeginFrameRendering( camera );
+			base.NotifyBeforeRendering( camera );
 
 			// Shadow-map cameras are skipped, so they neither move the node nor change the
 			// per-camera fade.

@@ -30,7 +30,7 @@ namespace Engine.MapSystem
 		bool drawFromBackSide;
 		float renderingDistance;
 		/// <summary>
-		/// Passed to GuiRenderer in OnPostCreate; changes made after that are forwarded through the
+		/// Passed to GuiRenderer in SetOwner; changes made after that are forwarded through the
 		/// AspectRatio property.
 		/// </summary>
 		float aspectRatio = 1.333f;
@@ -45,9 +45,9 @@ namespace Engine.MapSystem
 		{
 		}
 
-		internal override void OnAttach( MapObjectTypeAttachedObject typeAttachedObject, Metadata.MetadataManager.MetadataSaveContext context, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject typeAttachedObject, MapGeometry.TextBlockFilter context, MapObject owner )
 		{
-			base.OnAttach( typeAttachedObject, context, owner );
+			base.Attach( typeAttachedObject, context, owner );
 
 			MapObjectTypeAttachedGui type = (MapObjectTypeAttachedGui)typeAttachedObject;
 			drawFromBackSide = type.DrawFromBackSide;
@@ -63,9 +63,9 @@ namespace Engine.MapSystem
 			get { return controlManager; }
 		}
 
-		internal override void OnPostCreate( MapObject owner )
+		internal override void SetOwner( MapObject owner )
 		{
-			base.OnPostCreate( owner );
+			base.SetOwner( owner );
 
 			// The dummy object draws nothing itself. Its AddToRenderQueue event is used as a hook
 			// to draw the interface for each camera.
@@ -88,7 +88,7 @@ namespace Engine.MapSystem
 			dummyMovableObject.AddToRenderQueue += dummyMovableObject_AddToRenderQueue;
 			dummyMovableObject.RenderQueueGroup = RenderQueueGroup;
 
-			// Asks the owner for timer ticks, so that OnTick can drive controlManager.DoTick.
+			// Asks the owner for timer ticks, so that Tick can drive controlManager.DoTick.
 			Owner.AddTimer();
 
 			// Bounds depend on the controls, so they are recalculated only when the owner is
@@ -97,7 +97,7 @@ namespace Engine.MapSystem
 				Owner.RecalculateMapBounds();
 		}
 
-		internal override void OnPreDestroy( bool skipRegistrationCheck )
+		internal override void RemoveOwner( bool skipRegistrationCheck )
 		{
 			if( guiRenderer != null )
 			{
@@ -129,7 +129,7 @@ namespace Engine.MapSystem
 			if( !skipRegistrationCheck && Owner.IsPostCreated )
 				Owner.RecalculateMapBounds();
 
-			base.OnPreDestroy( skipRegistrationCheck );
+			base.RemoveOwner( skipRegistrationCheck );
 		}
 
 		private void dummyMovableObject_AddToRenderQueue( MovableObject obj, Camera camera, bool shadowMapCamera, ref bool skipThisObject )
@@ -173,7 +173,7 @@ namespace Engine.MapSystem
 						float actualDistance = renderingDistance + scaleNum;
 						// Squared distances are compared to avoid a square root. For example, a
 						// distance of 10 plus a scale of 2 culls beyond a squared distance of 144.
-						if( distanceSqr > MathEx.MathEx.Sqr( actualDistance ) )
+						if( distanceSqr > MathFunctions.Sqr( actualDistance ) )
 							draw = false;
 					}
 
@@ -198,9 +198,9 @@ namespace Engine.MapSystem
 				RecursiveAddControlRectToRect( ref r, c2 );
 		}
 
-		internal override void OnGetSpaceBounds( ref Bounds bounds )
+		internal override void SetWorldBoundsToOverallBounds( ref Bounds bounds )
 		{
-			base.OnGetSpaceBounds( ref bounds );
+			base.SetWorldBoundsToOverallBounds( ref bounds );
 
 			if( controlManager != null )
 			{
@@ -238,9 +238,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnSetTransformPost()
+		internal override void TransformChanged()
 		{
-			base.OnSetTransformPost();
+			base.TransformChanged();
 
 			if( controlManager != null )
 			{
@@ -255,9 +255,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnCameraBeginFrameRendering( Camera camera )
+		internal override void NotifyBeforeRendering( Camera camera )
 		{
-			base.OnCameraBeginFrameRendering( camera );
+			base.NotifyBeforeRendering( camera );
 
 			Vec3 position;
 			Quat rotation;
@@ -265,7 +265,7 @@ namespace Engine.MapSystem
 			GetGlobalInterpolatedTransform( out position, out rotation, out scale );
 
 			// controlManager and sceneNode are dereferenced without a check, so this method relies
-			// on OnPostCreate having already run.
+			// on SetOwner having already run.
 			controlManager.Position3D = position;
 			controlManager.Rotation3D = rotation;
 			controlManager.Scale3D = scale;
@@ -275,17 +275,17 @@ namespace Engine.MapSystem
 			sceneNode.Scale = scale;
 		}
 
-		internal override void OnTick()
+		internal override void Tick()
 		{
-			base.OnTick();
+			base.Tick();
 
 			if( controlManager != null )
 				controlManager.DoTick( Entity.TickDelta );
 		}
 
-		internal override void OnShowHideUpdate()
+		internal override void UpdateVisibility()
 		{
-			base.OnShowHideUpdate();
+			base.UpdateVisibility();
 
 			if( sceneNode != null )
 				sceneNode.Visible = Owner.Visible && Visible;

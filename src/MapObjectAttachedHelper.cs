@@ -19,9 +19,9 @@ namespace Engine.MapSystem
 		{
 		}
 
-		internal override void OnAttach( MapObjectTypeAttachedObject typeAttachedObject, Metadata.MetadataManager.MetadataSaveContext context, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject typeAttachedObject, MapGeometry.TextBlockFilter context, MapObject owner )
 		{
-			base.OnAttach( typeAttachedObject, context, owner );
+			base.Attach( typeAttachedObject, context, owner );
 		}
 	}
 }

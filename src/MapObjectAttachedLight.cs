@@ -54,9 +54,9 @@ namespace Engine.MapSystem
 		{
 		}
 
-		internal override void OnAttach( MapObjectTypeAttachedObject typeAttachedObject, Metadata.MetadataManager.MetadataSaveContext context, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject typeAttachedObject, MapGeometry.TextBlockFilter context, MapObject owner )
 		{
-			base.OnAttach( typeAttachedObject, context, owner );
+			base.Attach( typeAttachedObject, context, owner );
 
 			MapObjectTypeAttachedLight type = (MapObjectTypeAttachedLight)typeAttachedObject;
 			lightType = type.LightType;
@@ -265,7 +265,7 @@ namespace Engine.MapSystem
 			if( light == null )
 				return;
 
-			// Visibility follows both the owner and this attachment; OnShowHideUpdate keeps it in
+			// Visibility follows both the owner and this attachment; UpdateVisibility keeps it in
 			// sync afterwards.
 			light.Visible = Owner.Visible && Visible;
 
@@ -286,11 +286,11 @@ namespace Engine.MapSystem
 			light.CustomShaderParameter = customShaderParameter;
 		}
 
-		internal override void OnPostCreate( MapObject owner )
+		internal override void SetOwner( MapObject owner )
 		{
-			base.OnPostCreate( owner );
+			base.SetOwner( owner );
 
-			// Without a type object, OnAttach did not create the light, so it is created here from
+			// Without a type object, Attach did not create the light, so it is created here from
 			// the fields.
 			if( TypeObject == null )
 			{
@@ -301,7 +301,7 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnPreDestroy( bool skipRegistrationCheck )
+		internal override void RemoveOwner( bool skipRegistrationCheck )
 		{
 			if( light != null )
 			{
@@ -309,12 +309,12 @@ namespace Engine.MapSystem
 				light = null;
 			}
 
-			base.OnPreDestroy( skipRegistrationCheck );
+			base.RemoveOwner( skipRegistrationCheck );
 		}
 
-		internal override void OnUpdate()
+		internal override void UpdatePosition()
 		{
-			base.OnUpdate();
+			base.UpdatePosition();
 
 			if( light != null )
 			{
@@ -329,9 +329,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnCameraBeginFrameRendering( Camera camera )
+		internal override void NotifyBeforeRendering( Camera camera )
 		{
-			base.OnCameraBeginFrameRendering( camera );
+			base.NotifyBeforeRendering( camera );
 
 			if( light != null )
 			{
@@ -345,9 +345,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnShowHideUpdate()
+		internal override void UpdateVisibility()
 		{
-			base.OnShowHideUpdate();
+			base.UpdateVisibility();
 
 			if( light != null )
 				light.Visible = Owner.Visible && Visible;

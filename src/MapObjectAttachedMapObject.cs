@@ -1,6 +1,7 @@
 using System;
 using Engine.Renderer;
 using Engine.MathEx;
+using Engine.Utils;
 using Engine.PhysicsSystem;
 using Engine.EntitySystem;
 
@@ -24,9 +25,9 @@ namespace Engine.MapSystem
 		{
 		}
 
-		internal override void OnAttach( MapObjectTypeAttachedObject typeAttachedObject, Metadata.MetadataManager.MetadataSaveContext context, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject typeAttachedObject, MapGeometry.TextBlockFilter context, MapObject owner )
 		{
-			base.OnAttach( typeAttachedObject, context, owner );
+			base.Attach( typeAttachedObject, context, owner );
 
 			MapObjectTypeAttachedMapObject type = (MapObjectTypeAttachedMapObject)typeAttachedObject;
 
@@ -40,7 +41,7 @@ namespace Engine.MapSystem
 				// The UIN list is indexed in the same order as the type's attached objects. An
 				// index of -1 would throw an exception here.
 				int mapObjectNetUINIndex = Array.IndexOf( owner.Type.AttachedObjects, typeAttachedObject );
-				uint entityNetworkUIN = owner.MapObjectNetUINs[ mapObjectNetUINIndex ];
+				uint entityNetworkUIN = owner.typeAttachedObjectsNetworkUIN[ mapObjectNetUINIndex ];
 				mapObject = (MapObject)Entities.Instance.GetByNetworkUIN( entityNetworkUIN );
 			}
 			else
@@ -95,9 +96,9 @@ namespace Engine.MapSystem
 			set { detachOnOwnerDestroy = value; }
 		}
 
-		internal override void OnPostCreate( MapObject owner )
+		internal override void SetOwner( MapObject owner )
 		{
-			base.OnPostCreate( owner );
+			base.SetOwner( owner );
 
 			if( mapObject == null )
 				Log.Fatal( "MapObjectAttachedMapObject: OnAttach: MapObject == null." );
@@ -117,12 +118,12 @@ namespace Engine.MapSystem
 
 				// The child is snapped to the attach transform before the joint is made, so the
 				// joint locks this relative pose.
-				MapObject.SetTransformPhysics( ref position, ref rotation, ref scale );
+				MapObject.SetTransform( ref position, ref rotation, ref scale );
 
 				FixedJoint joint = PhysicsWorld.Instance.CreateFixedJoint( Body, ChildBody );
 				joint.PushedToWorld = true;
 
-				mapObject.attachedJoint = joint;
+				mapObject.attachedMapObjectParentJoint = joint;
 			}
 
 			//attached notifications
@@ -132,7 +133,7 @@ namespace Engine.MapSystem
 				owner.RecalculateMapBounds();
 		}
 
-		internal override void OnPreDestroy( bool skipRegistrationCheck )
+		internal override void RemoveOwner( bool skipRegistrationCheck )
 		{
 			if( mapObject != null )
 			{
@@ -149,10 +150,10 @@ namespace Engine.MapSystem
 				//detach notifications
 				mapObject.OnDetachFromMapObject();
 
-				if( mapObject.AttachedJoint != null )
+				if( mapObject.attachedMapObjectParentJoint != null )
 				{
-					mapObject.AttachedJoint.Dispose();
-					mapObject.attachedJoint = null;
+					mapObject.attachedMapObjectParentJoint.Dispose();
+					mapObject.attachedMapObjectParentJoint = null;
 				}
 
 				mapObject.attachedMapObjectParent = null;
@@ -169,28 +170,28 @@ namespace Engine.MapSystem
 			if( !skipRegistrationCheck && Owner.IsPostCreated )
 				Owner.RecalculateMapBounds();
 
-			base.OnPreDestroy( skipRegistrationCheck );
+			base.RemoveOwner( skipRegistrationCheck );
 		}
 
-		internal override void OnUpdate()
+		internal override void UpdateAttachedObjectsBefore()
 		{
-			base.OnUpdate();
+			base.UpdateAttachedObjectsBefore();
 
 			if( mapObject != null )
 			{
 				Vec3 position;
 				Quat rotation;
 				Vec3 scale;
-				// The old transform is used here, while OnSetTransformPost uses the current one.
+				// The old transform is used here, while TransformChanged uses the current one.
 				GetGlobalOldTransform( out position, out rotation, out scale );
 
-				mapObject.SetTransformPhysicsClearVelocity( ref position, ref rotation, ref scale );
+				mapObject.SetOldTransform( ref position, ref rotation, ref scale );
 			}
 		}
 
-		internal override void OnSetTransformPost()
+		internal override void TransformChanged()
 		{
-			base.OnSetTransformPost();
+			base.TransformChanged();
 
 			if( mapObject != null )
 			{
@@ -199,13 +200,13 @@ namespace Engine.MapSystem
 				Vec3 scale;
 				GetGlobalTransform( out position, out rotation, out scale );
 
-				mapObject.SetTransformPhysics( ref position, ref rotation, ref scale );
+				mapObject.SetTransform( ref position, ref rotation, ref scale );
 			}
 		}
 
-		internal override void OnGetSpaceBounds( ref Bounds bounds )
+		internal override void SetWorldBoundsToOverallBounds( ref Bounds bounds )
 		{
-			base.OnGetSpaceBounds( ref bounds );
+			base.SetWorldBoundsToOverallBounds( ref bounds );
 
 			if( mapObject != null && mapObject.AttachedMapObjectParent != null )
 			{
@@ -214,17 +215,17 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnShowHideUpdate()
+		internal override void UpdateVisibility()
 		{
-			base.OnShowHideUpdate();
+			base.UpdateVisibility();
 
 			if( mapObject != null )
 				mapObject.Visible = Owner.Visible && Visible;
 		}
 
-		internal override void OnCameraBeginFrameRendering( Camera camera )
+		internal override void NotifyBeforeRendering( Camera camera )
 		{
-			base.OnCameraBeginFrameRendering( camera );
+			base.NotifyBeforeRendering( camera );
 
 			if( mapObject != null )
 			{
@@ -235,9 +236,9 @@ namespace Engine.MapSystem
 
 				// Velocity is cleared before placing the child, so the attached child does not
 				// build up motion of its own.
-				mapObject.SetTransformPhysicsClearVelocity( ref position, ref rotation, ref scale );
+				mapObject.SetOldTransform( ref position, ref rotation, ref scale );
 
-				mapObject.SetTransformPhysics( ref position, ref rotation, ref scale );
+				mapObject.SetTransform( ref position, ref rotation, ref scale );
 			}
 		}
 	}

@@ -166,16 +166,16 @@ namespace Engine.MapSystem
 		}
 
 		static List<Body> _tempBodies = new List<Body>();
-		internal override void OnApplyTypeObject( MapObjectTypeAttachedObject typeObject, MapObjectSaveLoadManager.IApplyTypeObject mapping, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject typeObject, MapGeometry.TextBlockFilter mapping, MapObject owner )
 		{
-			base.OnApplyTypeObject( typeObject, mapping, owner );
+			base.Attach( typeObject, mapping, owner );
 
 			MapObjectTypeAttachedMesh typeObjectMesh = (MapObjectTypeAttachedMesh)typeObject;
 
 			if( mapping != null )
 			{
-				var m = (MapObjectSaveLoadManager.ApplyTypeObject)mapping;
-				lightmapData = m.lightmapData;
+				var m = (MapGeometry.LightmapDataReader)mapping;
+				lightmapData = m.lightmapItems;
 			}
 
 			collision = typeObjectMesh.Collision;
@@ -285,7 +285,7 @@ namespace Engine.MapSystem
 				}
 
 				//update collision body
-				if( Owner != null && !Owner.Initialized )
+				if( Owner != null && !Owner.IsEditorTransformModifying() )
 					UpdateCollisionBody();
 			}
 		}
@@ -317,7 +317,7 @@ namespace Engine.MapSystem
 				collision = value;
 
 				//update collision body
-				if( Owner != null && !Owner.Initialized )
+				if( Owner != null && !Owner.IsEditorTransformModifying() )
 					UpdateCollisionBody();
 			}
 		}
@@ -351,7 +351,7 @@ namespace Engine.MapSystem
 				collisionSpecialMeshName = value;
 
 				//update collision body
-				if( Owner != null && !Owner.Initialized )
+				if( Owner != null && !Owner.IsEditorTransformModifying() )
 					UpdateCollisionBody();
 			}
 		}
@@ -449,12 +449,12 @@ namespace Engine.MapSystem
 
 		void DestroySpawnedByBoneSlotAttachments()
 		{
-			if( Owner.boneSlots != null )
+			if( Owner.attachedMeshesBoneSlots != null )
 			{
 				List<MeshBoneSlot> toDelete = null;
 				// Matching slots are gathered first and destroyed afterwards, because
 				// DestroyBoneSlot removes from the dictionary being enumerated.
-				foreach( MeshBoneSlot slot in Owner.boneSlots.Values )
+				foreach( MeshBoneSlot slot in Owner.attachedMeshesBoneSlots.Values )
 				{
 					if( slot.Owner == this )
 					{
@@ -496,7 +496,7 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnDelete( bool applicationExit )
+		internal override void RemoveOwner( bool applicationExit )
 		{
 			linkBonesToBodies = null;
 			DestroyCollisionBody();
@@ -505,12 +505,12 @@ namespace Engine.MapSystem
 			if( !applicationExit && Owner.IsPostCreated )
 				Owner.RecalculateMapBounds();
 
-			base.OnDelete( applicationExit );
+			base.RemoveOwner( applicationExit );
 		}
 
-		internal override void OnTransformChanged()
+		internal override void TransformChanged()
 		{
-			base.OnTransformChanged();
+			base.TransformChanged();
 
 			//update relation
 			if( sceneNode != null )
@@ -521,13 +521,13 @@ namespace Engine.MapSystem
 			}
 
 			//update collision
-			if( collision && Owner != null && !Owner.Initialized )
+			if( collision && Owner != null && !Owner.IsEditorTransformModifying() )
 				UpdateCollisionBody();
 		}
 
-		internal override void OnMapPostCreated()
+		internal override void Spawn()
 		{
-			base.OnMapPostCreated();
+			base.Spawn();
 
 			//update relation
 			if( sceneNode != null )
@@ -538,9 +538,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void ExpandMapBoundsByThisType( ref Bounds bounds )
+		internal override void SetWorldBoundsToOverallBounds( ref Bounds bounds )
 		{
-			base.ExpandMapBoundsByThisType( ref bounds );
+			base.SetWorldBoundsToOverallBounds( ref bounds );
 
 			//additional
 			if( sceneNode != null )
@@ -551,9 +551,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnTick()
+		internal override void UpdatePosition()
 		{
-			base.OnTick();
+			base.UpdatePosition();
 
 			//update animation
 			if( animationTree != null && meshObject != null && EntitySystemWorld.Instance.Simulation &&
@@ -566,15 +566,15 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnCameraChanged( Camera camera )
+		internal override void NotifyBeforeRendering( Camera camera )
 		{
-			base.OnCameraChanged( camera );
+			base.NotifyBeforeRendering( camera );
 
 			//update relation
 			if( sceneNode != null )
 			{
 				if( EntitySystemWorld.Instance.IsEditor() )
-					sceneNode.AllowSceneManagementCulling = !Owner.Initialized;
+					sceneNode.AllowSceneManagementCulling = !Owner.IsEditorTransformModifying();
 
 				Vec3 pos; Quat rot; Vec3 scl;
 				GetGlobalInterpolatedTransform( out pos, out rot, out scl );
@@ -588,9 +588,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnShowOrHide()
+		internal override void UpdateVisibility()
 		{
-			base.OnShowOrHide();
+			base.UpdateVisibility();
 
 			if( sceneNode != null )
 				sceneNode.Visible = Owner.Visible && Visible;
@@ -871,18 +871,18 @@ namespace Engine.MapSystem
 			get { return collisionBody; }
 		}
 
-		internal override void OnPositionChanged()
+		internal override void OnEditorCommitTransformModifying()
 		{
-			base.OnPositionChanged();
+			base.OnEditorCommitTransformModifying();
 
 			//update collision
 			if( collision )
 				UpdateCollisionBody();
 		}
 
-		internal override unsafe void OnLightingSceneCreate( List<StaticLightingManager.CalculationInputMesh> meshes, List<StaticLightingManager.CalculationInputMeshObject> objects, List<string> warnings )
+		internal override unsafe void ProcessLightingAndShadows( List<StaticLightingManager.CalculationInputMesh> meshes, List<StaticLightingManager.CalculationInputMeshObject> objects, List<string> warnings )
 		{
-			base.OnLightingSceneCreate( meshes, objects, warnings );
+			base.ProcessLightingAndShadows( meshes, objects, warnings );
 
 			if( !( TypeObject is MapObjectTypeAttachedMesh ) )
 				return;
@@ -1030,7 +1030,7 @@ namespace Engine.MapSystem
 						lightmapSize = 1;
 					inputObject.LightmapSize = new Vec2i( lightmapSize, lightmapSize );
 				}
-				// The pair of this mesh and the submesh index lets OnLightingSceneApplyResult pick
+				// The pair of this mesh and the submesh index lets ApplyStaticLightingAndShadows pick
 				// out its own results from the shared list.
 				inputObject.UserData = new Pair<MapObjectAttachedMesh, int>( this, n );
 
@@ -1038,9 +1038,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void OnLightingSceneApplyResult( List<StaticLightingManager.CalculationOutputMeshObject> results )
+		internal override void ApplyStaticLightingAndShadows( List<StaticLightingManager.CalculationOutputMeshObject> results )
 		{
-			base.OnLightingSceneApplyResult( results );
+			base.ApplyStaticLightingAndShadows( results );
 
 			Vec2i packedLightmaps = StaticLightingManager.Instance._GetPackedLightmapsSize();
 
@@ -1080,9 +1080,9 @@ namespace Engine.MapSystem
 			UseStaticLighting();
 		}
 
-		internal override void OnLightingSceneLoaded()
+		internal override void _OnEditorStaticLightingEnableChange()
 		{
-			base.OnLightingSceneLoaded();
+			base._OnEditorStaticLightingEnableChange();
 			UseStaticLighting();
 		}
 
@@ -1107,7 +1107,7 @@ namespace Engine.MapSystem
 					nameMaterial = typeMesh.ForceMaterial;
 				MeshObject.SubObject subObject = meshObject.SubObjects[ nSubMesh ];
 
-				if( !Map.Instance.UseStaticLighting(
+				if( !Map.Instance.SetSplitMeshLightmapDataSubObjectList(
 					subMesh, nameMaterial, lightmapData, subObject ) )
 				{
 					subObject.MaterialName = nameMaterial;
@@ -1116,18 +1116,18 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override bool IsBinarySerializable()
+		internal override bool NeedSaveToMap()
 		{
-			// Lightmap data makes the object binary-serializable even when the base class says
+			// Lightmap data makes the object need saving to the map even when the base class says
 			// otherwise.
 			if( lightmapData != null )
 				return true;
-			return base.IsBinarySerializable();
+			return base.NeedSaveToMap();
 		}
 
-		internal override void SerializeToMap( TextBlock block )
+		internal override void OnSave( TextBlock block )
 		{
-			base.SerializeToMap( block );
+			base.OnSave( block );
 
 			if( lightmapData != null )
 			{
@@ -1152,7 +1152,7 @@ namespace Engine.MapSystem
 		{
 			// Slot names are unique across the owner, because every attached mesh stores its slots
 			// in the owner's dictionary.
-			if( Owner.boneSlots != null && Owner.boneSlots.ContainsKey( name ) )
+			if( Owner.attachedMeshesBoneSlots != null && Owner.attachedMeshesBoneSlots.ContainsKey( name ) )
 			{
 				Log.Warning( "MapObjectAttachedMesh: AddBoneSlot: Bone slot with name \"{0}\" already exists.", name );
 				return null;
@@ -1183,9 +1183,9 @@ namespace Engine.MapSystem
 			slot.RotationOffset = rotationOffset;
 
 			//save
-			if( Owner.boneSlots == null )
-				Owner.boneSlots = new Dictionary<string, MeshBoneSlot>();
-			Owner.boneSlots.Add( slot.Name, slot );
+			if( Owner.attachedMeshesBoneSlots == null )
+				Owner.attachedMeshesBoneSlots = new Dictionary<string, MeshBoneSlot>();
+			Owner.attachedMeshesBoneSlots.Add( slot.Name, slot );
 
 			return slot;
 		}
@@ -1213,7 +1213,7 @@ namespace Engine.MapSystem
 					attachedObject.BoneSlot = null;
 			}
 
-			Owner.boneSlots.Remove( boneSlot.Name );
+			Owner.attachedMeshesBoneSlots.Remove( boneSlot.Name );
 		}
 
 		/// <summary>

@@ -67,7 +67,7 @@ namespace Engine.MapSystem
 
 		//INITIALIZATION AND FINALIZE
 
-		internal virtual void Attach( MapObjectTypeAttachedObject type, Component_Scene map, MapObject owner )
+		internal virtual void Attach( MapObjectTypeAttachedObject type, MapGeometry.TextBlockFilter map, MapObject owner )
 		{
 			typeObject = type;
 			mapObject = owner;
@@ -495,10 +495,17 @@ namespace Engine.MapSystem
 		internal virtual void ApplyStaticLightingAndShadows(
 			List<StaticLightingManager.CalculationOutputMeshObject> outputMeshObjects ) { }
 
+		internal virtual void _OnEditorStaticLightingEnableChange() { }
+
+		internal virtual void OnEditorBeginTransformModifying() { }
+		internal virtual void OnEditorCommitTransformModifying() { }
+		internal virtual void OnEditorCancelTransformModifying() { }
+
 		internal virtual void BehaviorDllReload() { }
 		internal virtual bool IsDecorationNeedRendering() { return false; }
 
 		///////////////////////////////////////////
+		internal virtual bool NeedSaveToMap() { return false; }
 		internal virtual void OnSave( TextBlock block ) { }
 	}
 }

@@ -25,7 +25,7 @@ namespace Engine.MapSystem
 
 		float renderingDistance;
 		float renderingDistanceForShadows;
-		RenderQueueGroups renderQueueGroup = RenderQueueGroups.OpaqueObject;
+		RenderQueueGroups renderQueueGroup = RenderQueueGroups.Main;
 
 		float model_ParticleTime;
 
@@ -42,7 +42,7 @@ namespace Engine.MapSystem
 
 		//INITIALIZATION AND FINALIZE
 
-		internal override void Attach( MapObjectTypeAttachedObject type, Component_Scene map, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject type, MapGeometry.TextBlockFilter map, MapObject owner )
 		{
 			base.Attach( type, map, owner );
 			MapObjectTypeAttachedParticle typeParticle = (MapObjectTypeAttachedParticle)type;

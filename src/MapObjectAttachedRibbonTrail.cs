@@ -19,7 +19,7 @@ namespace Engine.MapSystem
 		float lifeTimeAfterDestroy;
 
 		float renderingDistance;
-		RenderQueueGroups renderQueueGroup = RenderQueueGroups.OpaqueObject;
+		RenderQueueGroups renderQueueGroup = RenderQueueGroups.Main;
 
 		/////////////////////////////////////////
 		//Public IAttachedObject implementation.
@@ -33,7 +33,7 @@ namespace Engine.MapSystem
 
 		//INITIALIZATION AND FINALIZE
 
-		internal override void Attach( MapObjectTypeAttachedObject type, Component_Scene map, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject type, MapGeometry.TextBlockFilter map, MapObject owner )
 		{
 			base.Attach( type, map, owner );
 			MapObjectTypeAttachedRibbonTrail typeRibbonTrail = (MapObjectTypeAttachedRibbonTrail)type;
@@ -150,7 +150,7 @@ namespace Engine.MapSystem
 				if( lifeTimeAfterDestroy != 0 )
 				{
 					sceneNode.Position = Owner.Position;
-					Map.Instance.AddAutoDeleteRibbon( ribbonTrail, sceneNode, realSceneNode, lifeTimeAfterDestroy );
+					Map.Instance.AddAutoDeleteRibbonTrail( ribbonTrail, sceneNode, realSceneNode, lifeTimeAfterDestroy );
 				}
 				else
 				{

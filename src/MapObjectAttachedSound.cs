@@ -29,7 +29,7 @@ namespace Engine.MapSystem
 		public MapObjectAttachedSound() { }
 		internal MapObjectAttachedSound( bool isMapObjectSlave ) : base( isMapObjectSlave ) { }
 
-		internal override void Attach( MapObjectTypeAttachedObject type, Component_Scene map, MapObject owner )
+		internal override void Attach( MapObjectTypeAttachedObject type, MapGeometry.TextBlockFilter map, MapObject owner )
 		{
 			base.Attach( type, map, owner );
 			MapObjectTypeAttachedSound typeSound = (MapObjectTypeAttachedSound)type;

@@ -298,7 +298,7 @@ namespace Engine.MapSystem
 				sceneNode.Attach( meshObject );
 
 				//add to the Map
-				Map.Instance.AttachDynamicObjectToMap( meshObject, sceneNode, LifeTime );
+				Map.Instance.AddAutoDeleteMeshObject( meshObject, sceneNode, LifeTime );
 			}
 			else
 			{

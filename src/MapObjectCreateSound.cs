@@ -189,7 +189,7 @@ namespace Engine.MapSystem
 			if( !AttachToOwner )
 			{
 				//create Sound
-				Sound sound = SoundWorld.Instance.SoundCreate( soundName, SoundMode.Loop3D );
+				Sound sound = SoundWorld.Instance.SoundCreate( soundName, SoundMode.Mode3D );
 				if( sound == null )
 					return null;
 
@@ -240,7 +240,7 @@ namespace Engine.MapSystem
 			base.PreloadResources();
 
 			if( !string.IsNullOrEmpty( SoundName ) )
-				SoundWorld.Instance.SoundCreate( SoundName, SoundMode.Loop3D );
+				SoundWorld.Instance.SoundCreate( SoundName, SoundMode.Mode3D );
 		}
 	}
 }

@@ -283,7 +283,7 @@ namespace Engine.MapSystem
 
 			//preload resources of attached objects
 			foreach( MapObjectTypeAttachedObject i in AttachedObjects )
-				i.PreloadResources();
+				i.OnPreloadResources();
 
 			//preload die objects
 			foreach( MapObjectCreateObject i in DieObjects )

@@ -37,7 +37,7 @@ namespace Engine.MapSystem
 		/// </summary>
 		Vec3 commonDirection = new Vec3( 0, 0, 1 );
 		Vec3 commonUpVector = new Vec3( 0, 1, 0 );
-		RenderQueueGroups renderQueueGroup = RenderQueueGroups.RenderQueueMain;
+		RenderQueueGroups renderQueueGroup = RenderQueueGroups.Main;
 
 		/////////////////////////////////////////
 
@@ -150,7 +150,7 @@ namespace Engine.MapSystem
 		}
 
 		[Category( "Billboard" )]
-		[DefaultValue( RenderQueueGroups.RenderQueueMain )]
+		[DefaultValue( RenderQueueGroups.Main )]
 		public Renderer.RenderQueueGroups RenderQueueGroup
 		{
 			get { return renderQueueGroup; }
@@ -230,7 +230,7 @@ namespace Engine.MapSystem
 				block.SetAttribute( "commonDirection", commonDirection.ToString() );
 			if( commonUpVector != new Vec3( 0, 1, 0 ) )
 				block.SetAttribute( "commonUpVector", commonUpVector.ToString() );
-			if( renderQueueGroup != Renderer.RenderQueueGroups.RenderQueueMain )
+			if( renderQueueGroup != Renderer.RenderQueueGroups.Main )
 				block.SetAttribute( "renderQueueGroup", renderQueueGroup.ToString() );
 
 			return base.OnSave( block );
@@ -242,9 +242,9 @@ namespace Engine.MapSystem
 			return "Billboard: " + materialName.ToString();
 		}
 
-		internal override void PreloadResources()
+		internal override void OnPreloadResources()
 		{
-			base.PreloadResources();
+			base.OnPreloadResources();
 
 			//preload material
 			HighLevelMaterial material = HighLevelMaterialManager.Instance.GetMaterialByName(

@@ -22,7 +22,7 @@ namespace Engine.MapSystem
 		/// attribute, so the default value is never written out.
 		/// </summary>
 		float aspectRatio = 1.333f;
-		RenderQueueGroups renderQueueGroup = RenderQueueGroups.RenderQueueMain;
+		RenderQueueGroups renderQueueGroup = RenderQueueGroups.Main;
 
 		/////////////////////////////////////////
 
@@ -56,7 +56,7 @@ namespace Engine.MapSystem
 			set { aspectRatio = value; }
 		}
 
-		[DefaultValue( RenderQueueGroups.RenderQueueMain )]
+		[DefaultValue( RenderQueueGroups.Main )]
 		[Category( "Gui" )]
 		public Renderer.RenderQueueGroups RenderQueueGroup
 		{
@@ -98,7 +98,7 @@ namespace Engine.MapSystem
 				block.SetAttribute( "renderingDistance", renderingDistance.ToString() );
 			if( aspectRatio != 1.333f )
 				block.SetAttribute( "aspectRatio", aspectRatio.ToString() );
-			if( renderQueueGroup != Renderer.RenderQueueGroups.RenderQueueMain )
+			if( renderQueueGroup != Renderer.RenderQueueGroups.Main )
 				block.SetAttribute( "renderQueueGroup", renderQueueGroup.ToString() );
 
 			return base.OnSave( block );
@@ -109,9 +109,9 @@ namespace Engine.MapSystem
 			return "GuiObject";
 		}
 
-		internal override void PreloadResources()
+		internal override void OnPreloadResources()
 		{
-			base.PreloadResources();
+			base.OnPreloadResources();
 		}
 	}
 }

@@ -251,11 +251,11 @@ namespace Engine.MapSystem
 		////////////////////////////////////////////////////////////////////////////////////////////////
 		// Load/Save
 
-		internal override bool Load( MapObjectType type, TextBlock block )
+		internal override bool OnLoad( MapObjectType type, TextBlock block )
 		{
 			// Base attributes are read first; if the base rejects the block, no light attribute is
 			// read and the defaults stay.
-			if( !base.Load( type, block ) )
+			if( !base.OnLoad( type, block ) )
 				return false;
 
 			// Every attribute is optional, so a missing key keeps the field initializer. A present
@@ -316,7 +316,7 @@ namespace Engine.MapSystem
 		/// Light attributes are written before the base ones, and any value equal to its default is
 		/// skipped to keep files short.
 		/// </summary>
-		internal override bool Save( TextBlock block )
+		internal override bool OnSave( TextBlock block )
 		{
 			if( lightType != RenderLightType.Point )
 				block.SetAttribute( "lightType", lightType.ToString() );
@@ -365,7 +365,7 @@ namespace Engine.MapSystem
 
 			// The base result is returned, so a failed base save is reported even though the light
 			// attributes were already set on the block.
-			return base.Save( block );
+			return base.OnSave( block );
 		}
 
 		////////////////////////////////////////////////////////////////////////////////////////////////

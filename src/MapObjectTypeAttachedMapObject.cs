@@ -21,7 +21,7 @@ namespace Engine.MapSystem
 	public sealed class MapObjectTypeAttachedMapObject : MapObjectTypeAttachedObject
 	{
 		/// <summary>
-		/// Null until Load finds the named type or the editor assigns one; OnIsAllow refuses the
+		/// Null until OnLoad finds the named type or the editor assigns one; OnCreateObjectChecking refuses the
 		/// attachment while it is null.
 		/// </summary>
 		MapObjectType type;
@@ -147,9 +147,9 @@ namespace Engine.MapSystem
 		////////////////////////////////////////////////////////////////////////////////////////////////
 		// Save/Load
 
-		internal override bool Load( MapObjectType type, TextBlock block )
+		internal override bool OnLoad( MapObjectType type, TextBlock block )
 		{
-			if( !base.Load( type, block ) )
+			if( !base.OnLoad( type, block ) )
 				return false;
 
 			{
@@ -172,7 +172,7 @@ namespace Engine.MapSystem
 			return true;
 		}
 
-		internal override bool Save( TextBlock block )
+		internal override bool OnSave( TextBlock block )
 		{
 			if( Type != null )
 				block.SetAttribute( "type", Type.Name );
@@ -182,10 +182,10 @@ namespace Engine.MapSystem
 			if( detachOnOwnerDestroy )
 				block.SetAttribute( "detachOnOwnerDestroy", detachOnOwnerDestroy.ToString() );
 
-			return base.Save( block );
+			return base.OnSave( block );
 		}
 
-		internal override bool OnIsAllow()
+		internal override bool OnCreateObjectChecking()
 		{
 			if( Type == null )
 				return false;
@@ -197,7 +197,7 @@ namespace Engine.MapSystem
 			if( EntitySystemWorld.Instance.IsClientOnly() && Type.NetworkType == EntityNetworkTypes.Server )
 				return false;
 
-			return base.OnIsAllow();
+			return base.OnCreateObjectChecking();
 		}
 
 		////////////////////////////////////////////////////////////////////////////////////////////////
@@ -208,26 +208,26 @@ namespace Engine.MapSystem
 			return "MapObject: " + ( Type != null ? Type.ToString() : "(not initialized)" );
 		}
 
-		internal override bool DependsForResourcesOnObject( object obj )
+		internal override bool OnIsExistsReferenceToObject( object obj )
 		{
 			if( obj == type )
 				return true;
-			return base.DependsForResourcesOnObject( obj );
+			return base.OnIsExistsReferenceToObject( obj );
 		}
 
-		internal override void OnReplaceReference( object oldObject, object newObject )
+		internal override void OnChangeReferencesToObject( object oldObject, object newObject )
 		{
 			// The base references are replaced first, and then the type, if it is the replaced
 			// object, is switched to the new one.
-			base.OnReplaceReference( oldObject, newObject );
+			base.OnChangeReferencesToObject( oldObject, newObject );
 
 			if( oldObject == type )
 				type = (MapObjectType)newObject;
 		}
 
-		internal override void PreloadResources()
+		internal override void OnPreloadResources()
 		{
-			base.PreloadResources();
+			base.OnPreloadResources();
 
 			if( Type != null )
 				Type.PreloadResources();

@@ -335,5 +335,14 @@ namespace Engine.MapSystem
 		internal virtual void OnPreloadResources()
 		{
 		}
+
+		internal virtual bool OnIsExistsReferenceToObject( object obj )
+		{
+			return false;
+		}
+
+		internal virtual void OnChangeReferencesToObject( object obj, object newValue )
+		{
+		}
 	}
 }

@@ -36,7 +36,7 @@ namespace Engine.MapSystem
 		string materialName = "";
 		List<Chain> chains = new List<Chain>();
 
-		RenderQueueGroups renderQueueGroup = RenderQueueGroups.RenderQueueMain;
+		RenderQueueGroups renderQueueGroup = RenderQueueGroups.Main;
 
 		///////////////////////////////////////////////
 
@@ -138,7 +138,7 @@ namespace Engine.MapSystem
 			set { renderingDistance = value; }
 		}
 
-		[DefaultValue( RenderQueueGroups.RenderQueueMain )]
+		[DefaultValue( RenderQueueGroups.Main )]
 		[Category( "RibbonTrail" )]
 		public RenderQueueGroups RenderQueueGroup
 		{
@@ -151,11 +151,11 @@ namespace Engine.MapSystem
 
 		///////////////////////////////////////////////
 
-		internal override bool LoadFromTextBlock( MapObjectType owner, TextBlock block )
+		internal override bool OnLoad( MapObjectType owner, TextBlock block )
 		{
 			// Returning before reading anything leaves this type's fields untouched when the base
 			// load fails.
-			if( !base.LoadFromTextBlock( owner, block ) )
+			if( !base.OnLoad( owner, block ) )
 				return false;
 
 			//load new properties
@@ -201,7 +201,7 @@ namespace Engine.MapSystem
 			return true;
 		}
 
-		internal override bool SaveToTextBlock( TextBlock block )
+		internal override bool OnSave( TextBlock block )
 		{
 			//save new properties
 			if( trailLength != DefaultTrailLength )
@@ -240,11 +240,11 @@ namespace Engine.MapSystem
 			if( renderingDistance != 0.0f )
 				block.SetAttribute( "renderingDistance", renderingDistance.ToString() );
 
-			if( renderQueueGroup != RenderQueueGroups.RenderQueueMain )
+			if( renderQueueGroup != RenderQueueGroups.Main )
 				block.SetAttribute( "renderQueueGroup", renderQueueGroup.ToString() );
 
 			// The base is saved after this type's attributes, while load runs the base first.
-			return base.SaveToTextBlock( block );
+			return base.OnSave( block );
 		}
 
 		public override string ToString()
@@ -252,9 +252,9 @@ namespace Engine.MapSystem
 			return "RibbonTrail: Chains " + chains.Count.ToString();
 		}
 
-		internal override void CopyFrom( MapObjectTypeAttachedObject obj )
+		internal override void OnClone( MapObjectTypeAttachedObject obj )
 		{
-			base.CopyFrom( obj );
+			base.OnClone( obj );
 
 			// Throws InvalidCastException unless obj is also a ribbon trail.
 			MapObjectTypeAttachedRibbonTrail cObj = (MapObjectTypeAttachedRibbonTrail)obj;
@@ -277,9 +277,9 @@ namespace Engine.MapSystem
 			}
 		}
 
-		internal override void PreloadResources()
+		internal override void OnPreloadResources()
 		{
-			base.PreloadResources();
+			base.OnPreloadResources();
 
 			HighLevelMaterial material = HighLevelMaterialManager.Instance.GetMaterialByName( MaterialName );
 			// A name with no matching material skips the preload silently.

@@ -104,9 +104,9 @@ namespace Engine.MapSystem
 
 		///////////////////////////////////////////////
 
-		internal override bool LoadFromTextBlock( MapObjectType owner, TextBlock block )
+		internal override bool OnLoad( MapObjectType owner, TextBlock block )
 		{
-			if( !base.LoadFromTextBlock( owner, block ) )
+			if( !base.OnLoad( owner, block ) )
 				return false;
 
 			if( block.IsAttributeExist( "soundName" ) )
@@ -125,7 +125,7 @@ namespace Engine.MapSystem
 			return true;
 		}
 
-		internal override bool SaveToTextBlock( TextBlock block )
+		internal override bool OnSave( TextBlock block )
 		{
 			// Each attribute is written only when it differs from its field initializer, and load
 			// leaves absent ones at that initializer. Changing an initializer changes how older
@@ -143,7 +143,7 @@ namespace Engine.MapSystem
 
 			// The base is saved after this type's attributes; load reads the base first and stops
 			// if it fails.
-			return base.SaveToTextBlock( block );
+			return base.OnSave( block );
 		}
 
 		public override string ToString()
@@ -151,9 +151,9 @@ namespace Engine.MapSystem
 			return "Sound: " + soundName;
 		}
 
-		internal override void PreloadResources()
+		internal override void OnPreloadResources()
 		{
-			base.PreloadResources();
+			base.OnPreloadResources();
 
 			//preload sound
 			if( !string.IsNullOrEmpty( SoundName ) )

@@ -11,24 +11,10 @@ using Engine.Renderer;
 using Engine.SoundSystem;
 using Engine.FileSystem;
 using Engine.Utils;
+using MapGeometry;
 
 namespace Engine.MapSystem
 {
-	/// <summary>
-	/// The type of the map was specified when map was created.
-	/// </summary>
-	public enum MapType
-	{
-		/// <summary>
-		/// The map is an indoor map.
-		/// </summary>
-		Indoor,
-		/// <summary>
-		/// The map is an outdoor map.
-		/// </summary>
-		Outdoor,
-	}
-
 	/// <summary>
 	/// Defines the entity representing game level.
 	/// </summary>
@@ -1043,9 +1029,9 @@ namespace Engine.MapSystem
 			}
 
 			//recursively process portals
-			for( int n = 0; n < zone.walkSceneManagementPortals.Count; n++ )
+			for( int n = 0; n < zone.portals.Count; n++ )
 			{
-				Portal childPortal = zone.walkSceneManagementPortals[ n ];
+				Portal childPortal = zone.portals[ n ];
 				// The portal the walk came through is not walked back through.
 				if( portal != childPortal )
 				{
@@ -1059,13 +1045,13 @@ namespace Engine.MapSystem
 								Vec3[] gabaritePoints;
 								if( !childPortal.Outdoor )
 								{
-									distancePlane = childPortal.worldDistancePlane;
+									distancePlane = childPortal.PortalPlane;
 									gabaritePoints = childPortal.GetGabaritePoints();
 								}
 								else
 								{
-									distancePlane = childPortal.worldDistancePlaneOutdoor;
-									gabaritePoints = childPortal.GetGabaritePointsOutdoor();
+									distancePlane = childPortal.PortalPlane2;
+									gabaritePoints = childPortal.GetGabaritePoints2();
 								}
 
 								PortalFrustum newFrustum = WalkWalkPortalFrustumPlanes( frustum, distancePlane, gabaritePoints );
@@ -1585,7 +1571,7 @@ namespace Engine.MapSystem
 							frustumList.Add( limitFrustum );
 
 							//walk portals
-							foreach( Portal portal in zone.walkSceneManagementPortals )
+							foreach( Portal portal in zone.portals )
 							{
 								if( portal.IsValid() && portal.Outdoor && portal.Active )
 								{
@@ -1693,7 +1679,7 @@ namespace Engine.MapSystem
 					// Only entered from the outside (negative side of the distance plane), and
 					// never re-entered while the portal is already on the stack. This stops
 					// endless indoor/outdoor recursion.
-					if( childPortal.worldDistancePlane.GetSide( walkSceneManagementFrustum.Origin ) == Plane.Side.Negative &&
+					if( childPortal.PortalPlane.GetSide( walkSceneManagementFrustum.Origin ) == Plane.Side.Negative &&
 						!walkPortalStack.Contains( childPortal ) )
 					{
 						Box portalBox = childPortal.worldSpaceBounds;
@@ -1703,7 +1689,7 @@ namespace Engine.MapSystem
 						if( WalkPortalFrustumBounds( outdoorFrustum.limitaryFrustums, ref portalBox ) )
 						{
 							PortalFrustum frustum2 = WalkWalkPortalFrustumPlanes( frustum,
-								childPortal.worldDistancePlane, childPortal.GetGabaritePoints() );
+								childPortal.PortalPlane, childPortal.GetGabaritePoints() );
 							if( frustum2 != null )
 							{
 								//debug render
@@ -2066,11 +2052,11 @@ namespace Engine.MapSystem
 					mapGeneralObject.OnRender( camera );
 			}
 			foreach( Zone zone in zones )
-				zone.DoRender( camera );
+				zone.DrawDebug( camera );
 			foreach( Portal portal in portals )
-				portal.DoRender( camera );
+				portal.DebugRenderQueue( camera );
 			foreach( Occluder occluder in occluders )
-				occluder.DoRender( camera );
+				occluder.DebugRenderQueue( camera );
 			DoRenderLights( camera );
 			// Scene graph debug info is not drawn for shadow map cameras.
 			if( !camera.IsForShadowMapGeneration() && EngineDebugSettings.DrawSceneGraphInfo )
@@ -2434,9 +2420,9 @@ namespace Engine.MapSystem
 		void UpdateZonesAndPortals()
 		{
 			foreach( Zone zone in zones )
-				zone.walkSceneManagementPortals.Clear();
+				zone.portals.Clear();
 			foreach( Portal portal in portals )
-				portal.UpdateZones();
+				portal.FindZones();
 			zonesAndPortalsNeedUpdate = false;
 		}
 
@@ -3401,9 +3387,9 @@ namespace Engine.MapSystem
 				nearFarClipDistance = value;
 
 				if( SkyBox.Instance != null )
-					SkyBox.Instance.AfterWorldLoad();
+					SkyBox.Instance._OnSetFracturedObjectMode();
 				if( SkyDome.Instance != null )
-					SkyDome.Instance.AfterWorldLoad();
+					SkyDome.Instance._ForceUpdate();
 			}
 		}
 
@@ -4013,7 +3999,7 @@ namespace Engine.MapSystem
 			{
 				StaticMesh staticMesh = entity as StaticMesh;
 				if( staticMesh != null )
-					result.Add( staticMesh.staticMeshItem );
+					result.Add( staticMesh.meshItem );
 			}
 			return result;
 		}
@@ -4644,10 +4630,10 @@ namespace Engine.MapSystem
 							if( !string.IsNullOrEmpty( ForceMaterial ) )
 								material = MaterialManager.Instance.GetByName( ForceMaterial );
 
-							List<StaticMeshGeometrySplitter.TileItem> tiles = StaticMeshGeometrySplitter.Split(
+							List<MapGeometryMeshSplitter.TileItem> tiles = MapGeometryMeshSplitter.SplitStaticMesh(
 								vertexData, indexData, position, rotation, scale, splitGeometryPieceSize );
 
-							foreach( StaticMeshGeometrySplitter.TileItem tile in tiles )
+							foreach( MapGeometryMeshSplitter.TileItem tile in tiles )
 							{
 								Bounds bounds = tile.Bounds;
 								// A small margin so that tiles lying on a face still have a

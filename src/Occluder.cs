@@ -25,11 +25,11 @@ namespace Engine.MapSystem
 		OccluderType type;
 
 		//fields for rendering occluders
-		internal bool needSaveRenderData;
+		internal bool walkSceneManagementProcessed;
 
 		//for renderer
 		internal List<Map.PortalFrustum> data = new List<Map.PortalFrustum>();
-		internal Box box;
+		internal Box worldSpaceBounds;
 
 		static List<Vec3> debugPositions;
 		static List<int> debugIndices;
@@ -133,7 +133,7 @@ namespace Engine.MapSystem
 			base.OnSetTransform( ref pos, ref rot, ref scl );
 
 			// The box is cached for the renderer and refreshed on every transform change.
-			box = GetBox();
+			worldSpaceBounds = GetBox();
 		}
 
 		protected override void OnCalculateMapBounds( ref Bounds bounds )

@@ -34,7 +34,7 @@ namespace Engine.MapSystem
 		Vec3[] localGabarite2 = new Vec3[ 4 ];
 		internal Plane portalPlane;//plane for gabarite
 		internal Plane portalPlane2;//plane for gabarite outdoor extended part
-		internal Box box;
+		internal Box worldSpaceBounds;
 
 		static List<Vec3> debugPositions;
 		static List<int> debugIndices;
@@ -55,14 +55,14 @@ namespace Engine.MapSystem
 
 			//register
 			Map.Instance.portals.Add( this );
-			Map.Instance.portalsChanged = true;
+			Map.Instance.zonesAndPortalsNeedUpdate = true;
 		}
 
 		protected override void OnDestroy()
 		{
 			//unregister
 			Map.Instance.portals.Remove( this );
-			Map.Instance.portalsChanged = true;
+			Map.Instance.zonesAndPortalsNeedUpdate = true;
 
 			base.OnDestroy();
 		}
@@ -167,8 +167,8 @@ namespace Engine.MapSystem
 
 			// Zones cache which portals touch them, so any move or resize must flag the map to
 			// rebuild those links.
-			Map.Instance.portalsChanged = true;
-			box = GetBox(); ;
+			Map.Instance.zonesAndPortalsNeedUpdate = true;
+			worldSpaceBounds = GetBox(); ;
 		}
 
 		protected override void OnCalculateMapBounds( ref Bounds bounds )
@@ -196,7 +196,7 @@ namespace Engine.MapSystem
 				if( zone == null )
 					return;
 
-				Box zoneBox = zone.box;
+				Box zoneBox = zone.worldSpaceBounds;
 
 				//portal is inside zone?
 				foreach( Vec3 point in localGabarite )
@@ -302,7 +302,7 @@ namespace Engine.MapSystem
 					return;
 				outdoor = value;
 
-				Map.Instance.portalsChanged = true;
+				Map.Instance.zonesAndPortalsNeedUpdate = true;
 
 				// Re-assigning Position runs OnSetTransform again, which reapplies the X scale and
 				// rebuilds the gabarite for the new mode.

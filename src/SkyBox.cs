@@ -4,6 +4,7 @@ using Engine.Renderer;
 using Engine.EntitySystem;
 using Engine.FileSystem;
 using Engine.MathEx;
+using Engine.Utils;
 
 namespace Engine.MapSystem
 {
@@ -54,7 +55,7 @@ namespace Engine.MapSystem
 		[Description( "The texture name of a sky box." )]
 		[DefaultValue( "Types\\Base\\SkyBox\\DefaultSkyBox.jpg" )]
 		[Editor( typeof( EditorTextureUITypeEditor ), typeof( System.Drawing.Design.UITypeEditor ) )]
-		[EditorTextureType( Texture.Type.CubicMap )]
+		[EditorTextureType( Texture.Type.Cubic )]
 
 		/// <summary>
 		/// Gets or sets the texture of a sky box.

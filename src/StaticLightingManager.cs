@@ -352,7 +352,7 @@ namespace Engine.MapSystem
 			base.OnSave( block );
 
 			// Scene export writes only what the base class saves.
-			if( EntitySystemWorld.Instance.SerializationMode == SerializationModes.ExportScene )
+			if( EntitySystemWorld.Instance.SerializationMode == SerializationModes.Export )
 			{
 				Log.Warning( "Scene export: StaticLightingManager is not supported." );
 				return;
@@ -460,7 +460,7 @@ namespace Engine.MapSystem
 				}
 
 				//save irradiance volume
-				if( Map.Instance.NameFromVirtualFileName != Map.Instance.GetRealFileDirectory() )
+				if( Map.Instance.loadedRealFileDirectory != Map.Instance.GetRealFileDirectory() )
 					irradianceVolumeRealChanged = true;
 
 				if( irradianceVolumeSize != Vec3i.Zero && irradianceVolumeRealData != null && irradianceVolumeRealChanged )
@@ -1108,6 +1108,23 @@ namespace Engine.MapSystem
 			GetIrradianceVolumePositionByPosition( ref position, out positionI );
 
 			GetDynamicLightsInfoByPositionI( ref positionI, ref info );
+		}
+
+		void GetDynamicLightsInfoByPositionI( ref Vec3i positionI, ref _IrradianceVolumeCellLightsInfo info )
+		{
+			// A Z slice holds its cells row by row (X fastest). Each light of a cell takes 3
+			// bytes: its index in the light table (low byte first), then its power (0..255).
+			byte[] slice = irradianceVolumeRealData[ positionI.Z ];
+			int offset = ( positionI.Y * irradianceVolumeSize.X + positionI.X ) * 3 * irradianceVolumeLightsPerCell;
+
+			info.CellCenter = GetIrradianceVolumePositionByPositionI( positionI );
+			info.LightCount = irradianceVolumeLightsPerCell;
+			for( int n = 0; n < irradianceVolumeLightsPerCell; n++ )
+			{
+				int index = offset + n * 3;
+				ushort lightIndex = (ushort)( slice[ index ] | ( slice[ index + 1 ] << 8 ) );
+				info.SetLight( n, GetLightForIrradianceVolume( lightIndex ), slice[ index + 2 ] / 255.0f );
+			}
 		}
 
 		protected internal override void OnRender( Camera camera )

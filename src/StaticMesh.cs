@@ -81,19 +81,19 @@ namespace Engine.MapSystem
 			if( !EntitySystemWorld.Instance.IsEditor() && IsPostCreated )
 				Log.Fatal( "StaticMesh: Position, Rotation or Scale of object cannot be changed in simulation." );
 
-			// Old render objects are cleared before the new transform is applied. Without this,
-			// objects at the previous placement would remain.
-			meshItem.ClearStaticMeshObjects();
+			// Cached split tiles hold world-space geometry of the old transform and mesh, so they
+			// are dropped before the new transform is applied.
+			meshItem.ClearCacheTiles();
 			meshItem.SetTransform( pos, rot, scl );
-			// Nothing is rebuilt when the data fails validation or the object is excluded from the
-			// world in the editor. The cleared objects stay gone.
-			if( meshItem.ValidateData() && !IsEditorExcludedFromWorld() )
+			// Nothing is rebuilt before the item is attached to the map or while the object is
+			// excluded from the world in the editor.
+			if( meshItem.Created && !IsEditorExcludedFromWorld() )
 			{
 				meshItem.CreateStaticMeshObjects( deserialization );
 				// During deserialization only the render objects are created here. The collision
 				// body is not built on this path.
 				if( !deserialization )
-					meshItem.CreateCollisionBody();
+					meshItem.UpdateCollisionBody();
 			}
 		}
 
@@ -115,8 +115,8 @@ namespace Engine.MapSystem
 
 				// Only the collision body is rebuilt. The render objects do not depend on this
 				// flag.
-				if( meshItem.ValidateData() && !deserialization )
-					meshItem.CreateCollisionBody();
+				if( meshItem.Created && !deserialization )
+					meshItem.UpdateCollisionBody();
 			}
 		}
 
@@ -155,15 +155,15 @@ namespace Engine.MapSystem
 					return;
 				meshItem.CollisionSpecialMeshName = value;
 
-				if( meshItem.ValidateData() && !deserialization )
-					meshItem.CreateCollisionBody();
+				if( meshItem.Created && !deserialization )
+					meshItem.UpdateCollisionBody();
 			}
 		}
 
 		/// <summary>
 		/// Gets or sets the value of render queue group. 
 		/// </summary>
-		[DefaultValue( RenderQueueGroups.WorldGeometry )]
+		[DefaultValue( RenderQueueGroups.Main )]
 		public RenderQueueGroups RenderQueueGroup
 		{
 			get { return meshItem.RenderQueueGroup; }
@@ -192,8 +192,8 @@ namespace Engine.MapSystem
 				meshItem.ForceMaterial = value;
 
 				// Only the render objects are rebuilt here. The collision body is left as it is.
-				meshItem.ClearStaticMeshObjects();
-				if( meshItem.ValidateData() )
+				meshItem.ClearCacheTiles();
+				if( meshItem.Created )
 					meshItem.CreateStaticMeshObjects( false );
 			}
 		}
@@ -365,15 +365,15 @@ namespace Engine.MapSystem
 
 			// Only loaded meshes notify the map about the change in the loaded static mesh set.
 			if( loaded )
-				Map.Instance.UpdateAfterAddOrRemoveLoadedStaticMeshes();
+				Map.Instance.LoadStaticMeshCacheIfNeed();
 
 			// The item is attached to the map before its objects are created. OnDestroy undoes
 			// these steps in reverse order.
-			meshItem.SetAttachedToMap( true );
+			meshItem.Created = true;
 
 			meshItem.CreateStaticMeshObjects( deserialization );
 			if( !deserialization )
-				meshItem.CreateCollisionBody();
+				meshItem.UpdateCollisionBody();
 		}
 
 		/// <summary>
@@ -383,7 +383,7 @@ namespace Engine.MapSystem
 		{
 			meshItem.DestroyCollisionBody();
 			meshItem.DestroyStaticMeshObjects();
-			meshItem.SetAttachedToMap( false );
+			meshItem.Created = false;
 
 			base.OnDestroy();
 		}
@@ -438,9 +438,9 @@ namespace Engine.MapSystem
 				PreloadMaterial( ForceMaterial );
 		}
 
-		internal override void ApplyVisibility()
+		internal override void InternalOnVisibleChange()
 		{
-			base.ApplyVisibility();
+			base.InternalOnVisibleChange();
 
 			foreach( StaticMeshObjectItem item in meshItem.staticMeshObjects )
 				item.StaticMeshObject.Visible = Visible;
@@ -484,11 +484,10 @@ namespace Engine.MapSystem
 
 		public void CreateStaticMeshObjects()
 		{
-			if( meshItem.ValidateData() && !IsEditorExcludedFromWorld() )
+			if( meshItem.Created && !IsEditorExcludedFromWorld() )
 			{
-				// Existing objects are cleared first, so calling this again does not create
-				// duplicates.
-				meshItem.ClearStaticMeshObjects();
+				// Cached tiles are dropped first, so split geometry is split again.
+				meshItem.ClearCacheTiles();
 				meshItem.CreateStaticMeshObjects( false );
 			}
 		}
@@ -500,8 +499,8 @@ namespace Engine.MapSystem
 
 		public void UpdateCollisionBody()
 		{
-			if( meshItem.ValidateData() && !IsEditorExcludedFromWorld() )
-				meshItem.CreateCollisionBody();
+			if( meshItem.Created && !IsEditorExcludedFromWorld() )
+				meshItem.UpdateCollisionBody();
 		}
 
 		public void DestroyCollisionBody()
@@ -517,7 +516,7 @@ namespace Engine.MapSystem
 			meshItem.CreateStaticMeshObjects( false );
 			// Both geometries are rebuilt once the editor finishes moving the object, so picking
 			// and collision match the new transform.
-			meshItem.CreateCollisionBody();
+			meshItem.UpdateCollisionBody();
 		}
 
 		[Browsable( false )]
@@ -759,7 +758,7 @@ namespace Engine.MapSystem
 
 			// Results from the previous bake are discarded. The list stays null if no output
 			// belongs to this object.
-			meshItem.lightmapSubMeshItems = null;
+			meshItem.lightmapData = null;
 
 			foreach( StaticLightingManager.CalculationOutputMeshObject outputObject in meshObjects )
 			{
@@ -778,9 +777,9 @@ namespace Engine.MapSystem
 						item.texCoordScroll = outputObject.TexCoordPosition.ToVec2() / packedSize.ToVec2();
 						item.texCoordScale = outputObject.TexCoordSize.ToVec2() / packedSize.ToVec2();
 
-						if( meshItem.lightmapSubMeshItems == null )
-							meshItem.lightmapSubMeshItems = new List<Map.LightmapSubMeshItem>();
-						meshItem.lightmapSubMeshItems.Add( item );
+						if( meshItem.lightmapData == null )
+							meshItem.lightmapData = new List<Map.LightmapSubMeshItem>();
+						meshItem.lightmapData.Add( item );
 					}
 				}
 			}

@@ -121,7 +121,7 @@ namespace Engine.MapSystem
 				//cycled sound
 				if( currentVC != null && !currentVC.IsStopped() )
 				{
-					if( ( currentVC.CurrentSound.Mode & SoundMode.LoopNormal ) != 0 )
+					if( ( currentVC.CurrentSound.Mode & SoundMode.Loop ) != 0 )
 					{
 						//cycled sound end time is reached or forced cycling
 						if( currentVC.Time >= currentVC.CurrentSound.Length - TickDelta * .5f || noCheckIsStopped )
@@ -314,10 +314,10 @@ namespace Engine.MapSystem
 			{
 				// A replay delay of zero means a looping sound. Otherwise the sound plays once and
 				// is replayed after the delay.
-				SoundMode mode = SoundMode._2D;
+				SoundMode mode = SoundMode.Mode3D;
 
 				if( replayDelay == 0 )
-					mode |= SoundMode.LoopNormal;
+					mode |= SoundMode.Loop;
 
 				if( stream )
 					mode |= SoundMode.Stream;

@@ -18,15 +18,15 @@ namespace Engine.MapSystem
 		[TypeField]
 		ZoneType zoneType;
 		
-		internal Box cachedBox;
+		internal Box worldSpaceBounds;
 
-		List<Portal> portals = new List<Portal>();
-		internal bool isVisible;
-		internal bool isOccluded;
-		internal List<Map.PortalFrustum> portalFrustums = new List<Map.PortalFrustum>();
-		internal List<SceneNode> sceneNodes = new List<SceneNode>();
-		internal List<StaticMeshObject> staticMeshes = new List<StaticMeshObject>();
-		internal List<Occluder> occluders = new List<Occluder>();
+		internal List<Portal> portals = new List<Portal>();
+		internal bool walkSceneManagementProcessed;
+		internal bool walkOutdoorProcessed;
+		internal List<Map.PortalFrustum> walkWalkPortalFrustums = new List<Map.PortalFrustum>();
+		internal List<SceneNode> walkSceneManagementSceneNodes = new List<SceneNode>();
+		internal List<StaticMeshObject> walkSceneManagementStaticMeshObjects = new List<StaticMeshObject>();
+		internal List<Occluder> walkSceneManagementOccluders = new List<Occluder>();
 
 		public Zone()
 		{
@@ -53,13 +53,13 @@ namespace Engine.MapSystem
 			base.OnPostCreate( loaded );
 			// Every zone add or remove marks zone relations stale for the map to rebuild.
 			Map.Instance.zones.Add( this );
-			Map.Instance.ZonesRelationsInvalid = true;
+			Map.Instance.zonesAndPortalsNeedUpdate = true;
 		}
 
 		protected override void OnDestroy()
 		{
 			Map.Instance.zones.Remove( this );
-			Map.Instance.ZonesRelationsInvalid = true;
+			Map.Instance.zonesAndPortalsNeedUpdate = true;
 
 			base.OnDestroy();
 		}
@@ -93,9 +93,9 @@ namespace Engine.MapSystem
 		{
 			base.OnSetTransform( ref pos, ref rot, ref scl );
 
-			Map.Instance.ZonesRelationsInvalid = true;
+			Map.Instance.zonesAndPortalsNeedUpdate = true;
 			// Runs after the base call so the cached box reflects the new transform.
-			cachedBox = GetBox();
+			worldSpaceBounds = GetBox();
 		}
 
 		static List<Vec3> vertices;

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.IO;
 using Engine.MathEx;
+using Engine.Utils;
 using Engine.Renderer;
 using Engine.MapSystem;
 

@@ -2,17 +2,17 @@ using System.Collections.Generic;
 using Engine.MapSystem;
 using Engine.MathEx;
 using Engine.Utils;
-using kokeC0UhX1a7vZCvD2R;
+using MapGeometry;
 
 namespace Lightmaps
 {
-	internal sealed class LightmapLoader : TextBlockLoader
+	internal sealed class LightmapLoader : TextBlockFilter
 	{
-		internal List<Map.LightmapEntry> LightmapEntries;
+		internal List<Map.LightmapSubMeshItem> LightmapEntries;
 
-		internal override bool ReadFromBlock( TextBlock block )
+		internal override bool Accept( TextBlock block )
 		{
-			if( !base.ReadFromBlock( block ) )
+			if( !base.Accept( block ) )
 				return false;
 
 			// Both block names are accepted, and "lightmapData" wins when both are present.
@@ -24,16 +24,16 @@ namespace Lightmaps
 			{
 				// The list stays null when neither block exists, which is different from an empty
 				// list.
-				LightmapEntries = new List<Map.LightmapEntry>();
+				LightmapEntries = new List<Map.LightmapSubMeshItem>();
 				foreach( TextBlock entryBlock in dataBlock.Children )
 				{
-					Map.LightmapEntry entry = new Map.LightmapEntry();
+					Map.LightmapSubMeshItem entry = new Map.LightmapSubMeshItem();
 					// Missing attributes default to zero. Malformed numbers make int.Parse throw
 					// instead of returning false.
-					entry.SubMeshIndex = int.Parse( entryBlock.GetAttribute( "subMeshIndex", "0" ) );
-					entry.TextureNumber = int.Parse( entryBlock.GetAttribute( "textureNumber", "0" ) );
-					entry.TexCoordScroll = Vec2.Parse( entryBlock.GetAttribute( "texCoordScroll", "0 0" ) );
-					entry.TexCoordScale = Vec2.Parse( entryBlock.GetAttribute( "texCoordScale", "0 0" ) );
+					entry.subMeshIndex = int.Parse( entryBlock.GetAttribute( "subMeshIndex", "0" ) );
+					entry.textureNumber = int.Parse( entryBlock.GetAttribute( "textureNumber", "0" ) );
+					entry.texCoordScroll = Vec2.Parse( entryBlock.GetAttribute( "texCoordScroll", "0 0" ) );
+					entry.texCoordScale = Vec2.Parse( entryBlock.GetAttribute( "texCoordScale", "0 0" ) );
 					LightmapEntries.Add( entry );
 				}
 			}

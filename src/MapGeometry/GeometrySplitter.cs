@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Engine;
 using Engine.MathEx;
+using Engine.Utils;
 using Engine.Renderer;
 
 namespace MapGeometry;

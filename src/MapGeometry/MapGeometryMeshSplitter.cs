@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Engine;
 using Engine.MathEx;
+using Engine.Utils;
 using Engine.Renderer;
 
 static class MapGeometryMeshSplitter
