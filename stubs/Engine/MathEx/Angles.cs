@@ -22,20 +22,12 @@ namespace Engine.MathEx
 		public override string ToString() { return Fmt.F( value ); }
 	}
 
-	[TypeConverter( typeof( MathExConverter<Radian> ) )]
 	public struct Radian
 	{
 		float value;
 
 		public Radian( float value ) { this.value = value; }
-		public static explicit operator Radian( float v ) { return new Radian( v ); }
 		public static implicit operator float( Radian r ) { return r.value; }
-		public static bool operator ==( Radian a, Radian b ) { return a.value == b.value; }
-		public static bool operator !=( Radian a, Radian b ) { return a.value != b.value; }
-		public override bool Equals( object o ) { return o is Radian && this == (Radian)o; }
-		public override int GetHashCode() { return value.GetHashCode(); }
-		public Degree InDegrees() { return new Degree( value * 180 / MathFunctions.PI ); }
-		public static Radian Parse( string text ) { return new Radian( float.Parse( text.Trim(), CultureInfo.InvariantCulture ) ); }
 		public override string ToString() { return Fmt.F( value ); }
 	}
 
@@ -46,15 +38,6 @@ namespace Engine.MathEx
 		public float Horizontal, Vertical;
 
 		public SphereDir( float horizontal, float vertical ) { Horizontal = horizontal; Vertical = vertical; }
-		public Vec3 GetVector()
-		{
-			float c = (float)Math.Cos( Vertical );
-			return new Vec3( c * (float)Math.Cos( Horizontal ), c * (float)Math.Sin( Horizontal ), (float)Math.Sin( Vertical ) );
-		}
-		public static SphereDir FromVector( Vec3 v )
-		{
-			return new SphereDir( (float)Math.Atan2( v.Y, v.X ), (float)Math.Atan2( v.Z, v.ToVec2().Length() ) );
-		}
 		public static bool operator ==( SphereDir a, SphereDir b ) { return a.Horizontal == b.Horizontal && a.Vertical == b.Vertical; }
 		public static bool operator !=( SphereDir a, SphereDir b ) { return !( a == b ); }
 		public override bool Equals( object o ) { return o is SphereDir && this == (SphereDir)o; }

@@ -22,7 +22,6 @@ namespace Engine.MathEx
 
 		public bool IsCleared() { return Minimum.X > Maximum.X; }
 		public Vec3 GetCenter() { return ( Minimum + Maximum ) * .5f; }
-		public void GetCenter( out Vec3 center ) { center = GetCenter(); }
 		public Vec3 GetSize() { return Maximum - Minimum; }
 		public float GetRadius() { return GetSize().Length() * .5f; }
 		public void Add( Vec3 p )
@@ -30,7 +29,6 @@ namespace Engine.MathEx
 			Minimum = new Vec3( Math.Min( Minimum.X, p.X ), Math.Min( Minimum.Y, p.Y ), Math.Min( Minimum.Z, p.Z ) );
 			Maximum = new Vec3( Math.Max( Maximum.X, p.X ), Math.Max( Maximum.Y, p.Y ), Math.Max( Maximum.Z, p.Z ) );
 		}
-		public void Add( ref Vec3 p ) { Add( p ); }
 		public void Add( Bounds b ) { Add( b.Minimum ); Add( b.Maximum ); }
 		public void Add( ref Bounds b ) { Add( b ); }
 		public void Expand( float d ) { Expand( new Vec3( d, d, d ) ); }
@@ -40,15 +38,11 @@ namespace Engine.MathEx
 		{
 			return p.X >= Minimum.X && p.Y >= Minimum.Y && p.Z >= Minimum.Z && p.X <= Maximum.X && p.Y <= Maximum.Y && p.Z <= Maximum.Z;
 		}
-		public bool IsContainsBounds( Bounds b ) { return IsContainsPoint( b.Minimum ) && IsContainsPoint( b.Maximum ); }
 		public bool IsIntersectsBounds( Bounds b )
 		{
 			return b.Maximum.X >= Minimum.X && b.Maximum.Y >= Minimum.Y && b.Maximum.Z >= Minimum.Z &&
 				b.Minimum.X <= Maximum.X && b.Minimum.Y <= Maximum.Y && b.Minimum.Z <= Maximum.Z;
 		}
-		public bool IsIntersectsBounds( ref Bounds b ) { return IsIntersectsBounds( b ); }
-		public bool IsIntersectsBox( Box box ) { return box.IsIntersectsBounds( this ); }
-		public bool IsIntersectsBox( ref Box box ) { return box.IsIntersectsBounds( this ); }
 		public float GetPointDistanceSqr( Vec3 p )
 		{
 			Vec3 c = new Vec3( Math.Max( Minimum.X, Math.Min( p.X, Maximum.X ) ), Math.Max( Minimum.Y, Math.Min( p.Y, Maximum.Y ) ),
@@ -93,11 +87,7 @@ namespace Engine.MathEx
 			scale = Math.Max( scale, 0 );
 			return ret;
 		}
-		public bool RayIntersection( Ray ray ) { float s; return RayIntersection( ray, out s ); }
 
-		public Box ToBox() { return new Box( this ); }
-		public void ToPoints( ref Vec3[] points ) { new Box( this ).ToPoints( ref points ); }
-		public Vec3[] ToPoints() { Vec3[] p = null; ToPoints( ref p ); return p; }
 
 		public static Bounds Parse( string text )
 		{
@@ -139,7 +129,6 @@ namespace Engine.MathEx
 			for( int n = 0; n < 4; n++ )
 				points[ n + 4 ] = points[ n ] + z * 2;
 		}
-		public Vec3[] ToPoints() { Vec3[] p = null; ToPoints( ref p ); return p; }
 
 		public Bounds ToBounds()
 		{
@@ -156,7 +145,6 @@ namespace Engine.MathEx
 			return Math.Abs( Vec3.Dot( d, Axis.Item0 ) ) <= Extents.X && Math.Abs( Vec3.Dot( d, Axis.Item1 ) ) <= Extents.Y &&
 				Math.Abs( Vec3.Dot( d, Axis.Item2 ) ) <= Extents.Z;
 		}
-		public bool IsContainsPoint( ref Vec3 p ) { return IsContainsPoint( p ); }
 
 		// Separating axis test between two oriented boxes.
 		public bool IsIntersectsBox( Box b )
@@ -179,8 +167,8 @@ namespace Engine.MathEx
 			}
 			return true;
 		}
+		public bool IsIntersectsBox( ref Box b ) { return IsIntersectsBox( b ); }
 		public bool IsIntersectsBounds( Bounds b ) { return IsIntersectsBox( new Box( b ) ); }
-		public bool IsIntersectsBounds( ref Bounds b ) { return IsIntersectsBox( new Box( b ) ); }
 
 		float ProjectedRadius( Vec3 n )
 		{

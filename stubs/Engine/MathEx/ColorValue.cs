@@ -14,14 +14,11 @@ namespace Engine.MathEx
 		public ColorValue( Vec3 v ) : this( v.X, v.Y, v.Z, 1 ) { }
 		public ColorValue( Vec4 v ) : this( v.X, v.Y, v.Z, v.W ) { }
 
-		public static ColorValue operator *( ColorValue a, ColorValue b ) { return new ColorValue( a.Red * b.Red, a.Green * b.Green, a.Blue * b.Blue, a.Alpha * b.Alpha ); }
 		public static ColorValue operator *( ColorValue a, float s ) { return new ColorValue( a.Red * s, a.Green * s, a.Blue * s, a.Alpha * s ); }
-		public static ColorValue operator +( ColorValue a, ColorValue b ) { return new ColorValue( a.Red + b.Red, a.Green + b.Green, a.Blue + b.Blue, a.Alpha + b.Alpha ); }
 		public static bool operator ==( ColorValue a, ColorValue b ) { return a.Red == b.Red && a.Green == b.Green && a.Blue == b.Blue && a.Alpha == b.Alpha; }
 		public static bool operator !=( ColorValue a, ColorValue b ) { return !( a == b ); }
 		public override bool Equals( object o ) { return o is ColorValue && this == (ColorValue)o; }
 		public override int GetHashCode() { return ToVec4().GetHashCode(); }
-		public Vec3 ToVec3() { return new Vec3( Red, Green, Blue ); }
 		public Vec4 ToVec4() { return new Vec4( Red, Green, Blue, Alpha ); }
 
 		// "r g b" or "r g b a"; alpha defaults to 1.

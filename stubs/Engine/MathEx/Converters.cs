@@ -55,10 +55,7 @@ namespace Engine.MathEx
 			return Quat.FromAxisAngle( Vec3.ZAxis, a.Z ) * Quat.FromAxisAngle( Vec3.YAxis, a.Y ) * Quat.FromAxisAngle( Vec3.XAxis, a.X );
 		}
 	}
-}
 
-namespace Engine.MathEx
-{
 	// Property-grid editors of single floats and of Vec2 values: the grid's own text editing.
 	public class SingleValueEditor : UITypeEditor { }
 	public class Vec2ValueEditor : UITypeEditor { }

@@ -9,9 +9,6 @@ namespace Engine.MathEx
 		protected List<float> times = new List<float>();
 		protected List<Vec3> values = new List<Vec3>();
 
-		public IList<float> Times { get { return times; } }
-		public IList<Vec3> Values { get { return values; } }
-
 		// Keeps the values in time order.
 		public void AddValue( float time, Vec3 value )
 		{
@@ -21,7 +18,6 @@ namespace Engine.MathEx
 			times.Insert( index, time );
 			values.Insert( index, value );
 		}
-		public void Clear() { times.Clear(); values.Clear(); }
 
 		// Index of the last key at or before time, clamped to 0..Count-2.
 		protected int GetSegment( float time )

@@ -9,23 +9,14 @@ namespace Engine.MathEx
 		public const float Epsilon = 1e-6f;
 
 		public static float Sin( float v ) { return (float)Math.Sin( v ); }
-		public static float Cos( float v ) { return (float)Math.Cos( v ); }
 		public static float Sin16( float v ) { return (float)Math.Sin( v ); }
 		public static float Cos16( float v ) { return (float)Math.Cos( v ); }
 		public static float Tan( float v ) { return (float)Math.Tan( v ); }
 		public static float ACos( float v ) { return (float)Math.Acos( Clamp( v, -1, 1 ) ); }
-		public static float ATan( float y, float x ) { return (float)Math.Atan2( y, x ); }
 		public static float Sqrt( float v ) { return (float)Math.Sqrt( v ); }
 		public static float Sqr( float v ) { return v * v; }
-		public static float Abs( float v ) { return Math.Abs( v ); }
-		public static float Lerp( float a, float b, float t ) { return a + ( b - a ) * t; }
-		public static float DegreeToRadian( float v ) { return v * PI / 180; }
-		public static float RadianToDegree( float v ) { return v * 180 / PI; }
 		public static float Clamp( float v, float min, float max ) { return v < min ? min : ( v > max ? max : v ); }
-		public static int Clamp( int v, int min, int max ) { return v < min ? min : ( v > max ? max : v ); }
 		public static void Clamp( ref float v, float min, float max ) { v = Clamp( v, min, max ); }
-		public static void Clamp( ref int v, int min, int max ) { v = Clamp( v, min, max ); }
-		public static void Saturate( ref float v ) { Clamp( ref v, 0, 1 ); }
 	}
 
 	public static class MathUtils

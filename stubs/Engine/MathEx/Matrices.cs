@@ -16,7 +16,6 @@ namespace Engine.MathEx
 			set { if( i == 0 ) Item0 = value; else if( i == 1 ) Item1 = value; else Item2 = value; }
 		}
 		public static Vec3 operator *( Mat3 m, Vec3 v ) { return m.Item0 * v.X + m.Item1 * v.Y + m.Item2 * v.Z; }
-		public static Vec3 operator *( Vec3 v, Mat3 m ) { return m * v; }
 		public static Mat3 operator *( Mat3 a, Mat3 b ) { return new Mat3( a * b.Item0, a * b.Item1, a * b.Item2 ); }
 		public static void Multiply( ref Mat3 a, ref Mat3 b, out Mat3 r ) { r = a * b; }
 		public static Mat3 FromScale( Vec3 s ) { return new Mat3( new Vec3( s.X, 0, 0 ), new Vec3( 0, s.Y, 0 ), new Vec3( 0, 0, s.Z ) ); }
@@ -25,13 +24,6 @@ namespace Engine.MathEx
 		public Mat3 GetTranspose()
 		{
 			return new Mat3( new Vec3( Item0.X, Item1.X, Item2.X ), new Vec3( Item0.Y, Item1.Y, Item2.Y ), new Vec3( Item0.Z, Item1.Z, Item2.Z ) );
-		}
-		public float GetDeterminant() { return Vec3.Dot( Item0, Vec3.Cross( Item1, Item2 ) ); }
-		public Mat3 GetInverse()
-		{
-			// Rows of the inverse are the cross products of the columns over the determinant.
-			float d = GetDeterminant();
-			return new Mat3( Vec3.Cross( Item1, Item2 ) / d, Vec3.Cross( Item2, Item0 ) / d, Vec3.Cross( Item0, Item1 ) / d ).GetTranspose();
 		}
 
 		public Quat ToQuat() { Quat q; ToQuat( out q ); return q; }
@@ -67,7 +59,6 @@ namespace Engine.MathEx
 		public Vec4 Item0, Item1, Item2, Item3;
 		public static readonly Mat4 Identity = new Mat4( Mat3.Identity, Vec3.Zero );
 
-		public Mat4( Vec4 x, Vec4 y, Vec4 z, Vec4 w ) { Item0 = x; Item1 = y; Item2 = z; Item3 = w; }
 		public Mat4( Mat3 m, Vec3 translation )
 		{
 			Item0 = new Vec4( m.Item0, 0 ); Item1 = new Vec4( m.Item1, 0 ); Item2 = new Vec4( m.Item2, 0 ); Item3 = new Vec4( translation, 1 );
@@ -96,9 +87,7 @@ namespace Engine.MathEx
 			Vec3 o = m * r.Origin;
 			return new Ray( o, m * ( r.Origin + r.Direction ) - o );
 		}
-		public static Mat4 operator *( Mat4 a, Mat4 b ) { return new Mat4( a * b.Item0, a * b.Item1, a * b.Item2, a * b.Item3 ); }
 		public Mat3 ToMat3() { return new Mat3( Item0.ToVec3(), Item1.ToVec3(), Item2.ToVec3() ); }
-		public Vec3 GetTranslation() { return Item3.ToVec3(); }
 
 		public Mat4 GetInverse()
 		{

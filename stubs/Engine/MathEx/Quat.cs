@@ -40,7 +40,6 @@ namespace Engine.MathEx
 		}
 		public override int GetHashCode() { return new Vec4( X, Y, Z, W ).GetHashCode(); }
 
-		public static void Multiply( ref Quat a, ref Quat b, out Quat r ) { r = a * b; }
 		public static void Multiply( ref Quat q, ref Vec3 v, out Vec3 r ) { r = q * v; }
 		public static float Dot( Quat a, Quat b ) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z + a.W * b.W; }
 		public float Length() { return (float)Math.Sqrt( Dot( this, this ) ); }
@@ -50,14 +49,12 @@ namespace Engine.MathEx
 			if( l != 0 ) { X /= l; Y /= l; Z /= l; W /= l; }
 			return l;
 		}
-		public Quat GetNormalize() { Quat q = this; q.Normalize(); return q; }
 		public Quat GetInverse()
 		{
 			float d = Dot( this, this );
 			return new Quat( -X / d, -Y / d, -Z / d, W / d );
 		}
 		public Vec3 GetForward() { return this * Vec3.XAxis; }
-		public Vec3 GetUp() { return this * Vec3.ZAxis; }
 		public void GetForward( out Vec3 v ) { v = this * Vec3.XAxis; }
 		public void GetUp( out Vec3 v ) { v = this * Vec3.ZAxis; }
 

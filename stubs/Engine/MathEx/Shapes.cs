@@ -14,10 +14,7 @@ namespace Engine.MathEx
 		public Sphere( Vec3 origin, float radius ) { Origin = origin; Radius = radius; }
 		public bool IsContainsPoint( Vec3 p ) { return ( p - Origin ).LengthSqr() <= Radius * Radius; }
 		public bool IsIntersectsBounds( Bounds b ) { return b.GetPointDistanceSqr( Origin ) <= Radius * Radius; }
-		public bool IsIntersectsBounds( ref Bounds b ) { return IsIntersectsBounds( b ); }
-		public bool IsIntersectsSphere( Sphere s ) { float r = Radius + s.Radius; return ( s.Origin - Origin ).LengthSqr() <= r * r; }
 		public Bounds ToBounds() { Vec3 r = new Vec3( Radius, Radius, Radius ); return new Bounds( Origin - r, Origin + r ); }
-		public Plane.Side GetPlaneSide( ref Plane plane ) { return plane.GetSide( Origin, Radius ); }
 	}
 
 	public struct Capsule
@@ -25,16 +22,6 @@ namespace Engine.MathEx
 		// End points are the centres of the two caps.
 		public Vec3 Point1, Point2;
 		public float Radius;
-
-		public Capsule( Vec3 point1, Vec3 point2, float radius ) { Point1 = point1; Point2 = point2; Radius = radius; }
-		public Bounds ToBounds()
-		{
-			Bounds b = new Bounds( Point1 );
-			b.Add( Point2 );
-			b.Expand( Radius );
-			return b;
-		}
-		public float GetPointDistance( Vec3 p ) { return new Line( Point1, Point2 ).GetPointDistance( p ) - Radius; }
 	}
 
 	public struct Ray
@@ -52,14 +39,6 @@ namespace Engine.MathEx
 		public Vec3 Start, End;
 
 		public Line( Vec3 start, Vec3 end ) { Start = start; End = end; }
-		public Vec3 GetClosestPoint( Vec3 p )
-		{
-			Vec3 d = End - Start;
-			float l = d.LengthSqr();
-			float t = l == 0 ? 0 : MathFunctions.Clamp( Vec3.Dot( p - Start, d ) / l, 0, 1 );
-			return Start + d * t;
-		}
-		public float GetPointDistance( Vec3 p ) { return ( p - GetClosestPoint( p ) ).Length(); }
 	}
 
 	// Plane Normal . p = D; GetDistance is signed, positive on the side the normal points to.
@@ -69,10 +48,8 @@ namespace Engine.MathEx
 
 		public float A, B, C, D;
 
-		public Plane( float a, float b, float c, float d ) { A = a; B = b; C = c; D = d; }
 		public Plane( Vec3 normal, float distance ) { A = normal.X; B = normal.Y; C = normal.Z; D = distance; }
 		public Vec3 Normal { get { return new Vec3( A, B, C ); } set { A = value.X; B = value.Y; C = value.Z; } }
-		public float Distance { get { return D; } set { D = value; } }
 
 		// The normal is Cross( b - a, c - a ) normalized: counterclockwise points face the viewer.
 		public static Plane FromPoints( Vec3 a, Vec3 b, Vec3 c )
@@ -81,16 +58,13 @@ namespace Engine.MathEx
 			n.Normalize();
 			return new Plane( n, Vec3.Dot( n, a ) );
 		}
-		public static Plane FromPointAndNormal( Vec3 point, Vec3 normal ) { return new Plane( normal, Vec3.Dot( normal, point ) ); }
 
 		public float GetDistance( Vec3 p ) { return A * p.X + B * p.Y + C * p.Z - D; }
-		public float GetDistance( ref Vec3 p ) { return GetDistance( p ); }
 		public Side GetSide( Vec3 p )
 		{
 			float d = GetDistance( p );
 			return d > 0 ? Side.Positive : ( d < 0 ? Side.Negative : Side.NoSide );
 		}
-		public Side GetSide( ref Vec3 p ) { return GetSide( p ); }
 		// Side of a volume of the given projected radius around center.
 		public Side GetSide( Vec3 center, float radius )
 		{
@@ -121,11 +95,6 @@ namespace Engine.MathEx
 			return scale >= 0;
 		}
 
-		public static bool operator ==( Plane a, Plane b ) { return a.A == b.A && a.B == b.B && a.C == b.C && a.D == b.D; }
-		public static bool operator !=( Plane a, Plane b ) { return !( a == b ); }
-		public override bool Equals( object o ) { return o is Plane && this == (Plane)o; }
-		public override int GetHashCode() { return new Vec4( A, B, C, D ).GetHashCode(); }
-		public override string ToString() { return new Vec4( A, B, C, D ).ToString(); }
 	}
 
 	// A camera view volume. HalfWidth/HalfHeight: half the view size at distance 1 (perspective: tan( fov / 2 ) * aspect and
@@ -198,16 +167,8 @@ namespace Engine.MathEx
 					return false;
 			return true;
 		}
-		public bool IsIntersectsSphere( Sphere s )
-		{
-			foreach( Plane plane in GetPlanes() )
-				if( plane.GetDistance( s.Origin ) > s.Radius )
-					return false;
-			return true;
-		}
 	}
 
-	[TypeConverter( typeof( MathExConverter<Rect> ) )]
 	public struct Rect
 	{
 		public float Left, Top, Right, Bottom;
@@ -215,25 +176,24 @@ namespace Engine.MathEx
 		public static readonly Rect Cleared = new Rect( float.MaxValue, float.MaxValue, float.MinValue, float.MinValue );
 
 		public Rect( float left, float top, float right, float bottom ) { Left = left; Top = top; Right = right; Bottom = bottom; }
-		public Rect( Vec2 leftTop, Vec2 rightBottom ) : this( leftTop.X, leftTop.Y, rightBottom.X, rightBottom.Y ) { }
 		public Vec2 LeftTop { get { return new Vec2( Left, Top ); } }
 		public Vec2 RightBottom { get { return new Vec2( Right, Bottom ); } }
-		public Vec2 GetSize() { return new Vec2( Right - Left, Bottom - Top ); }
-		public Vec2 GetCenter() { return new Vec2( Left + Right, Top + Bottom ) * .5f; }
 		public bool IsCleared() { return Left > Right; }
 		public void Add( Vec2 p )
 		{
 			Left = Math.Min( Left, p.X ); Top = Math.Min( Top, p.Y ); Right = Math.Max( Right, p.X ); Bottom = Math.Max( Bottom, p.Y );
 		}
-		public static Rect operator +( Rect r, Vec2 v ) { return new Rect( r.Left + v.X, r.Top + v.Y, r.Right + v.X, r.Bottom + v.Y ); }
 		public static Rect operator -( Rect r, Vec2 v ) { return new Rect( r.Left - v.X, r.Top - v.Y, r.Right - v.X, r.Bottom - v.Y ); }
+		public void Add( Rect r )
+		{
+			Add( r.LeftTop );
+			Add( r.RightBottom );
+		}
 		public bool IsContainsPoint( Vec2 p ) { return p.X >= Left && p.X <= Right && p.Y >= Top && p.Y <= Bottom; }
-		public bool IsIntersectsRect( Rect r ) { return r.Right >= Left && r.Left <= Right && r.Bottom >= Top && r.Top <= Bottom; }
 		public static bool operator ==( Rect a, Rect b ) { return a.Left == b.Left && a.Top == b.Top && a.Right == b.Right && a.Bottom == b.Bottom; }
 		public static bool operator !=( Rect a, Rect b ) { return !( a == b ); }
 		public override bool Equals( object o ) { return o is Rect && this == (Rect)o; }
 		public override int GetHashCode() { return new Vec4( Left, Top, Right, Bottom ).GetHashCode(); }
-		public static Rect Parse( string text ) { Vec4 v = Vec4.Parse( text ); return new Rect( v.X, v.Y, v.Z, v.W ); }
 		public override string ToString() { return new Vec4( Left, Top, Right, Bottom ).ToString(); }
 	}
 
@@ -244,7 +204,6 @@ namespace Engine.MathEx
 
 		public Range( float minimum, float maximum ) { Minimum = minimum; Maximum = maximum; }
 		public float Size() { return Maximum - Minimum; }
-		public bool IsContainsValue( float v ) { return v >= Minimum && v <= Maximum; }
 		public static bool operator ==( Range a, Range b ) { return a.Minimum == b.Minimum && a.Maximum == b.Maximum; }
 		public static bool operator !=( Range a, Range b ) { return !( a == b ); }
 		public override bool Equals( object o ) { return o is Range && this == (Range)o; }

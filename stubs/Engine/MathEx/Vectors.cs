@@ -25,28 +25,22 @@ namespace Engine.MathEx
 	{
 		public float X, Y;
 		public static readonly Vec2 Zero = new Vec2( 0, 0 );
-		public static readonly Vec2 One = new Vec2( 1, 1 );
 
 		public Vec2( float x, float y ) { X = x; Y = y; }
 		public static Vec2 operator +( Vec2 a, Vec2 b ) { return new Vec2( a.X + b.X, a.Y + b.Y ); }
 		public static Vec2 operator -( Vec2 a, Vec2 b ) { return new Vec2( a.X - b.X, a.Y - b.Y ); }
-		public static Vec2 operator -( Vec2 a ) { return new Vec2( -a.X, -a.Y ); }
-		public static Vec2 operator *( Vec2 a, Vec2 b ) { return new Vec2( a.X * b.X, a.Y * b.Y ); }
 		public static Vec2 operator *( Vec2 a, float s ) { return new Vec2( a.X * s, a.Y * s ); }
-		public static Vec2 operator *( float s, Vec2 a ) { return new Vec2( a.X * s, a.Y * s ); }
 		public static Vec2 operator /( Vec2 a, Vec2 b ) { return new Vec2( a.X / b.X, a.Y / b.Y ); }
 		public static Vec2 operator /( Vec2 a, float s ) { return new Vec2( a.X / s, a.Y / s ); }
 		public static Vec2 operator /( float s, Vec2 a ) { return new Vec2( s / a.X, s / a.Y ); }
 		public static bool operator ==( Vec2 a, Vec2 b ) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=( Vec2 a, Vec2 b ) { return !( a == b ); }
 		public override bool Equals( object o ) { return o is Vec2 && this == (Vec2)o; }
-		public bool Equals( Vec2 v, float epsilon ) { return Math.Abs( X - v.X ) <= epsilon && Math.Abs( Y - v.Y ) <= epsilon; }
 		public override int GetHashCode() { return X.GetHashCode() ^ Y.GetHashCode() * 31; }
 		public float this[ int i ] { get { return i == 0 ? X : Y; } set { if( i == 0 ) X = value; else Y = value; } }
 		public float Length() { return (float)Math.Sqrt( X * X + Y * Y ); }
 		public float LengthSqr() { return X * X + Y * Y; }
 		public float Normalize() { float l = Length(); if( l != 0 ) { X /= l; Y /= l; } return l; }
-		public Vec2 GetNormalize() { Vec2 v = this; v.Normalize(); return v; }
 		public static float Dot( Vec2 a, Vec2 b ) { return a.X * b.X + a.Y * b.Y; }
 		public static Vec2 Parse( string text ) { float[] f = Fmt.Floats( text, 2 ); return new Vec2( f[ 0 ], f[ 1 ] ); }
 		public override string ToString() { return Fmt.F( X ) + " " + Fmt.F( Y ); }
@@ -57,19 +51,16 @@ namespace Engine.MathEx
 	{
 		public float X, Y, Z;
 		public static readonly Vec3 Zero = new Vec3( 0, 0, 0 );
-		public static readonly Vec3 One = new Vec3( 1, 1, 1 );
 		public static readonly Vec3 XAxis = new Vec3( 1, 0, 0 );
 		public static readonly Vec3 YAxis = new Vec3( 0, 1, 0 );
 		public static readonly Vec3 ZAxis = new Vec3( 0, 0, 1 );
 
 		public Vec3( float x, float y, float z ) { X = x; Y = y; Z = z; }
-		public Vec3( Vec2 xy, float z ) { X = xy.X; Y = xy.Y; Z = z; }
 		public static Vec3 operator +( Vec3 a, Vec3 b ) { return new Vec3( a.X + b.X, a.Y + b.Y, a.Z + b.Z ); }
 		public static Vec3 operator -( Vec3 a, Vec3 b ) { return new Vec3( a.X - b.X, a.Y - b.Y, a.Z - b.Z ); }
 		public static Vec3 operator -( Vec3 a ) { return new Vec3( -a.X, -a.Y, -a.Z ); }
 		public static Vec3 operator *( Vec3 a, Vec3 b ) { return new Vec3( a.X * b.X, a.Y * b.Y, a.Z * b.Z ); }
 		public static Vec3 operator *( Vec3 a, float s ) { return new Vec3( a.X * s, a.Y * s, a.Z * s ); }
-		public static Vec3 operator *( float s, Vec3 a ) { return new Vec3( a.X * s, a.Y * s, a.Z * s ); }
 		public static Vec3 operator /( Vec3 a, Vec3 b ) { return new Vec3( a.X / b.X, a.Y / b.Y, a.Z / b.Z ); }
 		public static Vec3 operator /( Vec3 a, float s ) { return new Vec3( a.X / s, a.Y / s, a.Z / s ); }
 		public static Vec3 operator /( float s, Vec3 a ) { return new Vec3( s / a.X, s / a.Y, s / a.Z ); }
@@ -98,8 +89,6 @@ namespace Engine.MathEx
 		public static Vec3 Lerp( Vec3 a, Vec3 b, float t ) { return a + ( b - a ) * t; }
 		public static void Lerp( ref Vec3 a, ref Vec3 b, float t, out Vec3 r ) { r = a + ( b - a ) * t; }
 		public static void Add( ref Vec3 a, ref Vec3 b, out Vec3 r ) { r = new Vec3( a.X + b.X, a.Y + b.Y, a.Z + b.Z ); }
-		public static void Subtract( ref Vec3 a, ref Vec3 b, out Vec3 r ) { r = new Vec3( a.X - b.X, a.Y - b.Y, a.Z - b.Z ); }
-		public static void Multiply( ref Vec3 a, float s, out Vec3 r ) { r = new Vec3( a.X * s, a.Y * s, a.Z * s ); }
 		public static void Multiply( ref Vec3 a, ref Vec3 b, out Vec3 r ) { r = new Vec3( a.X * b.X, a.Y * b.Y, a.Z * b.Z ); }
 		public static Vec3 Parse( string text ) { float[] f = Fmt.Floats( text, 3 ); return new Vec3( f[ 0 ], f[ 1 ], f[ 2 ] ); }
 		public override string ToString() { return Fmt.F( X ) + " " + Fmt.F( Y ) + " " + Fmt.F( Z ); }
@@ -127,21 +116,17 @@ namespace Engine.MathEx
 		public override string ToString() { return Fmt.F( X ) + " " + Fmt.F( Y ) + " " + Fmt.F( Z ) + " " + Fmt.F( W ); }
 	}
 
-	[TypeConverter( typeof( MathExConverter<Vec2i> ) )]
 	public struct Vec2i
 	{
 		public int X, Y;
 		public static readonly Vec2i Zero = new Vec2i( 0, 0 );
 
 		public Vec2i( int x, int y ) { X = x; Y = y; }
-		public static Vec2i operator +( Vec2i a, Vec2i b ) { return new Vec2i( a.X + b.X, a.Y + b.Y ); }
-		public static Vec2i operator -( Vec2i a, Vec2i b ) { return new Vec2i( a.X - b.X, a.Y - b.Y ); }
 		public static bool operator ==( Vec2i a, Vec2i b ) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=( Vec2i a, Vec2i b ) { return !( a == b ); }
 		public override bool Equals( object o ) { return o is Vec2i && this == (Vec2i)o; }
 		public override int GetHashCode() { return X * 31 + Y; }
 		public Vec2 ToVec2() { return new Vec2( X, Y ); }
-		public static Vec2i Parse( string text ) { float[] f = Fmt.Floats( text, 2 ); return new Vec2i( (int)f[ 0 ], (int)f[ 1 ] ); }
 		public override string ToString() { return X.ToString( CultureInfo.InvariantCulture ) + " " + Y.ToString( CultureInfo.InvariantCulture ); }
 	}
 
@@ -152,8 +137,6 @@ namespace Engine.MathEx
 		public static readonly Vec3i Zero = new Vec3i( 0, 0, 0 );
 
 		public Vec3i( int x, int y, int z ) { X = x; Y = y; Z = z; }
-		public static Vec3i operator +( Vec3i a, Vec3i b ) { return new Vec3i( a.X + b.X, a.Y + b.Y, a.Z + b.Z ); }
-		public static Vec3i operator -( Vec3i a, Vec3i b ) { return new Vec3i( a.X - b.X, a.Y - b.Y, a.Z - b.Z ); }
 		public static bool operator ==( Vec3i a, Vec3i b ) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
 		public static bool operator !=( Vec3i a, Vec3i b ) { return !( a == b ); }
 		public override bool Equals( object o ) { return o is Vec3i && this == (Vec3i)o; }
