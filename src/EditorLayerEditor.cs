@@ -111,9 +111,9 @@ namespace Engine.MapSystem
 
 			object result = Utils.ComboDropDownEditorControl.Show( provider,
 				list.ToArray(), selectedItem );
-			// A null result from the drop-down sets the root layer, not the previous value.
+			// Closed without a pick: the value stays as it was.
 			if( result == null )
-				return Map.Instance.RootEditorLayer;
+				return value;
 			return ( (LayerObject)result ).layer;
 		}
 	}

@@ -272,9 +272,7 @@ namespace Engine.MapSystem
 					// segments.
 					float step = curveTimeRange.Size() / 20.0f / actualPoints.Count;
 
-					// Starts at time 0, not at the range minimum, so the first segment is off when
-					// the range does not begin at 0.
-					Vec3 last = curveP.CalculateValueByTime( 0 );
+					Vec3 last = curveP.CalculateValueByTime( curveTimeRange.Minimum );
 					camera.DebugGeometry.Color = new ColorValue( 1, 1, 0 );
 					for( float n = curveTimeRange.Minimum; n < curveTimeRange.Maximum - step; n += step )
 					{

@@ -865,11 +865,11 @@ namespace Engine.MapSystem
 							if( p != Vec3.Zero || r != Quat.Identity )
 							{
 								// The first body carries the model declaration's local offset, so
-								// that offset is removed to recover the object origin: position
-								// minus the offset rotated by the body rotation, and rotation
-								// times the inverse of the declared rotation.
-								pos = forSetTransform.Position - p * forSetTransform.Rotation;
+								// that offset is removed to recover the object origin: rotation
+								// times the inverse of the declared rotation, and position minus
+								// the offset rotated by that object rotation.
 								rot = forSetTransform.Rotation * r.GetInverse();
+								pos = forSetTransform.Position - p * rot;
 							}
 							else
 							{
@@ -895,9 +895,7 @@ namespace Engine.MapSystem
 					rot = Quat.Identity;
 				}
 
-				// Physics never scales bodies, so the transform taken from physics always resets
-				// scale to 1.
-				Vec3 scale = new Vec3( 1, 1, 1 );
+				// Physics never scales bodies, so the object keeps its own scale.
 				OnSetTransform( ref pos, ref rot, ref scale );
 
 				// Clear the change flags so the same physics motion is not applied again on the
@@ -1544,9 +1542,9 @@ namespace Engine.MapSystem
 
 							if( MathUtils.IntersectTriangleRay( v0, v1, v2, localRay ) )
 							{
-								// The hit point reported is the triangle's centroid, not the exact
-								// intersection.
-								pos = ( v0 + v1 + v2 ) * ( 1.0f / 3 );
+								// The hit point reported is the triangle's centroid in world space,
+								// not the exact intersection.
+								pos = transform * ( ( v0 + v1 + v2 ) * ( 1.0f / 3 ) );
 								return true;
 							}
 						}

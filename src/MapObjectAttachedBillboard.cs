@@ -228,6 +228,9 @@ namespace Engine.MapSystem
 		{
 			base.SetOwner( owner );
 
+			// Asks the owner for timer ticks: Tick fades and shows or hides the billboard.
+			owner.AddTimer();
+
 			// When TypeObject is null, Attach did not build the billboard, so the same set and
 			// node are created here from the current field values.
 			if( TypeObject == null )

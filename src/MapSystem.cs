@@ -4592,19 +4592,9 @@ namespace Engine.MapSystem
 							if( !string.IsNullOrEmpty( ForceMaterial ) )
 								material = MaterialManager.Instance.GetByName( ForceMaterial );
 
+							// Cached bounds were saved with the 0.0001 margin from the split step and
+							// are used as saved, like the bounds of a fresh split.
 							Bounds bounds = tile.bounds;
-							// Cached bounds were saved with the 0.0001 margin from the split step.
-							// This shrinks them back. If shrinking would invert the box, the saved
-							// bounds are kept. An empty box gets a size of 0.0001.
-							bounds.Minimum += new Vec3( .0001f, .0001f, .0001f );
-							bounds.Maximum -= new Vec3( .0001f, .0001f, .0001f );
-							if( bounds.Minimum.X > bounds.Maximum.X || bounds.Minimum.Y > bounds.Maximum.Y ||
-								bounds.Minimum.Z > bounds.Maximum.Z )
-							{
-								bounds = tile.bounds;
-							}
-							if( bounds.IsCleared() )
-								bounds.Maximum = bounds.Minimum + new Vec3( .0001f, .0001f, .0001f );
 
 							StaticMeshObject staticMeshObject = SceneManager.Instance.CreateStaticMeshObject( bounds, Vec3.Zero,
 								Quat.Identity, new Vec3( 1, 1, 1 ), material, vertexData, indexData, true );

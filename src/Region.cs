@@ -403,7 +403,7 @@ namespace Engine.MapSystem
 					// The mask picks which bodies the volume cast returns; static bodies are also
 					// filtered out below for OnlyDynamicBodies.
 					ContactGroup mask = filter == Filters.OnlyDynamicBodies ?
-						ContactGroup.CastOnlyDynamic : ContactGroup.CastOnlyCollision;
+						ContactGroup.CastOnlyDynamic : ContactGroup.CastOnlyContact;
 					Body[] bodies = null;
 
 					switch( shapeType )

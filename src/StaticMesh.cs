@@ -82,8 +82,10 @@ namespace Engine.MapSystem
 				Log.Fatal( "StaticMesh: Position, Rotation or Scale of object cannot be changed in simulation." );
 
 			// Cached split tiles hold world-space geometry of the old transform and mesh, so they
-			// are dropped before the new transform is applied.
-			meshItem.ClearCacheTiles();
+			// are dropped before a new transform is applied to a created item. The tiles that the
+			// map's cache gave the item while it loads belong to this same transform.
+			if( meshItem.Created )
+				meshItem.ClearCacheTiles();
 			meshItem.SetTransform( pos, rot, scl );
 			// Nothing is rebuilt before the item is attached to the map or while the object is
 			// excluded from the world in the editor.

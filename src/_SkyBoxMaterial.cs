@@ -79,14 +79,8 @@ namespace Engine.MapSystem
 				return false;
 
 			bool allowLoadResources = true;
-#if !EDITOR
-			if( EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.MapEditor )
+			if( EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.ShaderCacheCompiler )
 				allowLoadResources = false;
-#else
-			bool editorMode = EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.MapEditor;
-			if( editorMode )
-				allowLoadResources = false;
-#endif
 
 			BaseMaterial.ReceiveShadows = false;
 
@@ -179,14 +173,8 @@ namespace Engine.MapSystem
 			base.OnPreloadResources();
 
 			bool allowLoadResources = true;
-#if !EDITOR
-			if( EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.MapEditor )
+			if( EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.ShaderCacheCompiler )
 				allowLoadResources = false;
-#else
-			bool editorMode = EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.MapEditor;
-			if( editorMode )
-				allowLoadResources = false;
-#endif
 
 			if( allowLoadResources && !string.IsNullOrEmpty( _GetFinalTextureName() ) )
 				TextureManager.Instance.Load( _GetFinalTextureName() );

@@ -52,14 +52,8 @@ namespace Engine.MapSystem
 				return false;
 
 			bool allowLoadResources = true;
-#if !EDITOR
-			if( EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.MapEditor )
+			if( EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.ShaderCacheCompiler )
 				allowLoadResources = false;
-#else
-			bool editorMode = EngineApp.Instance.ApplicationType == EngineApp.ApplicationTypes.MapEditor;
-			if( editorMode )
-				allowLoadResources = false;
-#endif
 
 			BaseMaterial.ReceiveShadows = false;
 

@@ -244,7 +244,7 @@ namespace Engine.EntitySystem
 		{
 			foreach( Entity entity in timers.ToArray() )
 			{
-				if( !entity.timer || entity.setDeleted )
+				if( entity.timer == 0 || entity.setDeleted )
 					continue;
 				if( clientOnly )
 					entity.Client_OnTick();
@@ -286,7 +286,7 @@ namespace Engine.EntitySystem
 
 			entity.OnDestroy();
 
-			entity.RemoveTimer();
+			timers.Remove( entity );
 			if( entity.parent != null )
 				entity.parent.children.Remove( entity );
 			entities.Remove( entity );

@@ -32,7 +32,7 @@ namespace Engine.EntitySystem
 		internal bool postCreated;
 		internal bool setDeleted;
 		internal bool destroyed;
-		internal bool timer;
+		internal int timer;
 		internal TextBlock loadingTextBlock;
 		bool editorSelectable = true;
 		bool editorExcludedFromWorld;
@@ -224,24 +224,19 @@ namespace Engine.EntitySystem
 		// Timers
 
 		/// <summary>
-		/// Subscribes to ticks: OnTick (Client_OnTick on a client) runs on every tick.
+		/// Subscribes to ticks: OnTick (Client_OnTick on a client) runs on every tick. Calls are
+		/// counted: the entity ticks until each AddTimer has had its RemoveTimer.
 		/// </summary>
 		public void AddTimer()
 		{
-			if( !timer )
-			{
-				timer = true;
+			if( timer++ == 0 )
 				Entities.Instance.timers.Add( this );
-			}
 		}
 
 		public void RemoveTimer()
 		{
-			if( timer )
-			{
-				timer = false;
+			if( timer != 0 && --timer == 0 )
 				Entities.Instance.timers.Remove( this );
-			}
 		}
 
 		/////////////////////////////////////////

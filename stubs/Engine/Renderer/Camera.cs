@@ -133,14 +133,15 @@ namespace Engine.Renderer
 		}
 	}
 
-	// Collects nothing: there is no drawing.
+	// Keeps the lines added during the camera's last render; draws nothing.
 	public class DebugGeometry
 	{
 		public ColorValue Color { get; set; }
+		public List<Line> Lines { get; } = new List<Line>();
 
 		public void SetSpecialDepthSettings( bool depthTest, bool depthWrite ) { }
 		public void RestoreDefaultDepthSettings() { }
-		public void AddLine( Vec3 start, Vec3 end ) { }
+		public void AddLine( Vec3 start, Vec3 end ) { Lines.Add( new Line( start, end ) ); }
 		public void AddArrow( Vec3 from, Vec3 to ) { }
 		public void AddBounds( Bounds bounds ) { }
 		public void AddBox( Box box ) { }

@@ -194,6 +194,7 @@ namespace Engine.Renderer
 			CurrentUpdatingCamera = camera;
 			camera.VisibleSceneNodes.Clear();
 			camera.VisibleStaticMeshObjects.Clear();
+			camera.DebugGeometry.Lines.Clear();
 			if( _FindVisibleObjects != null )
 				_FindVisibleObjects( camera, false );
 			else

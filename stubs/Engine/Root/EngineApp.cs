@@ -61,7 +61,7 @@ namespace Engine
 		public static bool DrawRegions;
 		public static bool DrawSceneGraphInfo;
 		public static bool DrawSceneNodeBounds;
-		public static bool DrawStaticGeometry;
+		public static bool DrawStaticGeometry = true;
 		public static bool DrawStaticMeshObjectBounds;
 		public static bool DrawWireframe;
 		public static bool DrawZonesPortalsOccluders;
