@@ -414,6 +414,7 @@ namespace Engine.MapSystem
 						sceneNode.Rotation = meshItem.Rotation;
 
 						//set scale
+						sceneNode.Scale = meshItem.Scale;
 						if( meshItem.ThisIsSkyGeometry )
 						{
 							//update scaling
@@ -670,6 +671,9 @@ namespace Engine.MapSystem
 							}
 						}
 					}
+					// Later calls in the frame show only the copy of the camera being rendered.
+					else if( !billboardItem.CameraVisibleCheck )
+						sceneNode.Visible = visible && billboardItem.Alpha != 0;
 
 					// With CameraVisibleCheck on, the fade is kept per camera in alphaFade instead
 					// of the shared item Alpha, because the occlusion result from the map differs

@@ -343,8 +343,7 @@ namespace Engine.MapSystem
 					}
 				}
 
-				// This tests the whole dictionary, not the viewport's own set.
-				if( viewportAppliedCompositorsBySelf.Count == 0 )
+				if( viewportAppliedCompositors != null && viewportAppliedCompositors.Count == 0 )
 					viewportAppliedCompositorsBySelf.Remove( viewport );
 			}
 		}

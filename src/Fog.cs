@@ -58,7 +58,7 @@ namespace Engine.MapSystem
 		/// Gets or sets the density of the fog in Exp or Exp2 mode, as a value between 0 and 1. The default is 0.003.
 		///</summary>
 		[DefaultValue( 0.003f )]
-		[Description( "The density of the fog in Exp or Exp2 mode, as a value between 0 and 1. The default is 0.001." )]
+		[Description( "The density of the fog in Exp or Exp2 mode, as a value between 0 and 1. The default is 0.003." )]
 		public float ExpDensity
 		{
 			get { return expDensityValue; }

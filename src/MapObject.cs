@@ -201,9 +201,9 @@ namespace Engine.MapSystem
 
 			//type attachedObject
 			bool saveTypeAttachedObjectsToMap = false;
-			// The section is written only if some type object needs saving, but then every type
-			// object writes an item so the positions still line up with Type.AttachedObjects on
-			// load.
+			// The section is written only if some type object needs saving, but then every entry
+			// of Type.AttachedObjects gets an item (empty for a part not created here) so the
+			// positions line up with Type.AttachedObjects on load.
 			foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
 			{
 				if( attachedObject.TypeObject != null && attachedObject.NeedSaveToMap() )
@@ -216,12 +216,13 @@ namespace Engine.MapSystem
 			{
 				TextBlock tao = block.AddChild( "typeAttachedObjects" );
 
-				foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
+				foreach( MapObjectTypeAttachedObject typeObject in Type.AttachedObjects )
 				{
-					if( attachedObject.TypeObject != null )
+					TextBlock itemBlock = tao.AddChild( "item" );
+					foreach( MapObjectAttachedObject attachedObject in AttachedObjects )
 					{
-						TextBlock itemBlock = tao.AddChild( "item" );
-						attachedObject.OnSave( itemBlock );
+						if( attachedObject.TypeObject == typeObject )
+							attachedObject.OnSave( itemBlock );
 					}
 				}
 			}

@@ -646,7 +646,7 @@ namespace Engine.MapSystem
 
 			Vec3 p = bone.GetDerivedPosition();
 			Quat r = bone.GetDerivedRotation();
-			pos = sn.Position + sn.Rotation * p * sn.Scale;
+			pos = sn.Position + sn.Rotation * ( p * sn.Scale );
 			rot = sn.Rotation * r;
 		}
 
@@ -752,8 +752,8 @@ namespace Engine.MapSystem
 				//transform to mesh local coordinates
 				SceneNode sn = meshObject.ParentSceneNode;
 				// This inverts the scene node transform from GetBoneGlobalTransformBySceneNode:
-				// subtract the position, divide by the scale, then apply the inverse rotation.
-				Vec3 outPos = ( pos - sn.Position ) * ( 1.0f / sn.Scale ) * sn.Rotation.GetInverse();
+				// subtract the position, apply the inverse rotation, then divide by the scale.
+				Vec3 outPos = ( pos - sn.Position ) * sn.Rotation.GetInverse() * ( 1.0f / sn.Scale );
 				Quat outRot = sn.Rotation.GetInverse() * rot;
 
 				//set bone local
@@ -786,10 +786,13 @@ namespace Engine.MapSystem
 			}
 
 			string name = ( !string.IsNullOrEmpty( CollisionSpecialMeshName ) ) ? CollisionSpecialMeshName : meshName;
-			// With neither a special collision mesh nor a visible mesh there is nothing to build.
-			// Any existing body is kept in that case.
+			// With neither a special collision mesh nor a visible mesh there is nothing to build,
+			// and a body of the old mesh no longer matches.
 			if( string.IsNullOrEmpty( name ) )
+			{
+				DestroyCollisionBody();
 				return;
+			}
 
 			MeshShape shape = null;
 			if( collisionBody != null )

@@ -28,6 +28,7 @@ namespace Engine.MapSystem
 		RenderQueueGroups renderQueueGroup = RenderQueueGroups.Main;
 
 		float model_ParticleTime;
+		bool emittersDelayed;
 
 		/////////////////////////////////////////
 		//Public IAttachedObject implementation.
@@ -150,7 +151,10 @@ namespace Engine.MapSystem
 			// With a delayed start, emitters start disabled. ApplyVisibility enables them once the
 			// delay has passed.
 			if( StartTime != 0 )
+			{
 				particleSystem.SetEmittersEnable( false );
+				emittersDelayed = true;
+			}
 		}
 
 		void _Destroy( bool byUser )
@@ -294,6 +298,13 @@ namespace Engine.MapSystem
 			//negative start time position
 			if( StartTime != 0 && model_ParticleTime < StartTime )
 				visible = false;
+
+			// The emitters held back by the delay, bursts too, all start once it has passed.
+			if( emittersDelayed && visible )
+			{
+				emittersDelayed = false;
+				particleSystem.SetEmittersEnable( true );
+			}
 
 			foreach( ParticleEmitter emitter in particleSystem.Emitters )
 			{

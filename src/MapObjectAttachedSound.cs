@@ -52,9 +52,11 @@ namespace Engine.MapSystem
 
 			this.soundName = soundName;
 			soundLoop = loop;
-			// Clearing the finished flag allows the new sound to play. A sound is only created on
-			// Spawn or SetOwner, so a new name does not load a new sound here.
+			// Clearing the finished flag allows the new sound to play. A sound already created (on
+			// Spawn or SetOwner) is created again from the new name.
 			deleteSound = false;
+			if( sound != null )
+				sound = SoundWorld.Instance.SoundCreate( soundName, loop ? SoundMode.Mode3D | SoundMode.Loop : SoundMode.Mode3D );
 
 			StartPlaySoundIfNeed();
 		}

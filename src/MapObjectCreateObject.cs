@@ -225,9 +225,9 @@ namespace Engine.MapSystem
 			else
 				scale = new Vec3( 1, 1, 1 );
 
-			// The offset is scaled only by this entry's scale, not by the owner's, and is then
-			// turned by the owner's rotation.
-			position += rotation * ( this.position * this.scale );
+			// The offset is scaled by the owner's scale, as an attached part's offset is, and is
+			// then turned by the owner's rotation.
+			position += rotation * ( this.position * scale );
 
 			// The owner rotation goes first, so this entry's rotation applies in the owner's local
 			// frame.
@@ -249,7 +249,7 @@ namespace Engine.MapSystem
 			else
 				scale = new Vec3( 1, 1, 1 );
 
-			position += rotation * ( this.position * this.scale );
+			position += rotation * ( this.position * scale );
 
 			rotation *= this.rotation;
 

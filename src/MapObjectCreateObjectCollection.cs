@@ -21,14 +21,6 @@ namespace Engine.MapSystem
 	[TypeConverter( typeof( CollectionTypeConverter ) )]
 	public class MapObjectCreateObjectCollection : List<MapObjectCreateObject>
 	{
-		/// <summary>
-		/// Highest Group value in the list; it is recomputed only by Load, so entries added or
-		/// edited later do not change it.
-		/// </summary>
-		int maxGroup;
-
-		///////////////////////////////////////////////
-
 		public delegate void IsAllowCreateObjectDelegate( MapObject owner,
 			MapObjectCreateObject createObject, ref bool allow );
 		public delegate void CreateObjectDelegate( MapObject owner, MapObjectCreateObject createObject, object objectCreated );
@@ -71,11 +63,6 @@ namespace Engine.MapSystem
 
 				Add( obj );
 			}
-
-			maxGroup = 0;
-			foreach( MapObjectCreateObject obj in this )
-			if( obj.Group > maxGroup )
-				maxGroup = obj.Group;
 
 			return true;
 		}
@@ -128,6 +115,13 @@ namespace Engine.MapSystem
 		{
 			if( Count == 0 )
 				return;
+
+			// Highest Group value in the list, counted at each call so that entries added or
+			// edited after Load take part.
+			int maxGroup = 0;
+			foreach( MapObjectCreateObject obj in this )
+			if( obj.Group > maxGroup )
+				maxGroup = obj.Group;
 
 			int group;
 			if( maxGroup != 0 )

@@ -227,7 +227,7 @@ namespace Engine.MapSystem
 				attachedObject.Volume = Volume;
 				attachedObject.Priority = Priority;
 				attachedObject.Pitch = Pitch;
-				// MinDistance is not passed to the attached sound, only to free channels.
+				attachedObject.MinDistance = MinDistance;
 				attachedObject.SetSoundName( SoundName, false );
 				owner.Attach( attachedObject );
 

@@ -155,9 +155,9 @@ namespace Engine.MapSystem
 		{
 			base.OnPreloadResources();
 
-			//preload sound
+			//preload sound (the part plays it as a looping 3D sound)
 			if( !string.IsNullOrEmpty( SoundName ) )
-				SoundWorld.Instance.SoundCreate( SoundName, SoundMode.Loop );
+				SoundWorld.Instance.SoundCreate( SoundName, SoundMode.Mode3D | SoundMode.Loop );
 		}
 	}
 }

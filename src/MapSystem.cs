@@ -2163,9 +2163,10 @@ namespace Engine.MapSystem
 
 				if( item.remainingTime <= 0 )
 				{
-					// The trail's node is removed before disposal, and both scene nodes are
-					// disposed as well.
-					item.ribbonTrail.RemoveNode( item.sceneNode2 );
+					// The trail is detached from its holder node (sceneNode2) and stops tracking
+					// its node (sceneNode) before disposal, and both scene nodes are disposed as well.
+					item.sceneNode2.Detach( item.ribbonTrail );
+					item.ribbonTrail.RemoveNode( item.sceneNode );
 					item.ribbonTrail.Dispose();
 					item.sceneNode2.Dispose();
 					item.sceneNode.Dispose();
@@ -2449,7 +2450,8 @@ namespace Engine.MapSystem
 
 			foreach( AutoDeleteRibbonTrailItem item in autoDeleteRibbonTrailItems )
 			{
-				item.ribbonTrail.RemoveNode( item.sceneNode2 );
+				item.sceneNode2.Detach( item.ribbonTrail );
+				item.ribbonTrail.RemoveNode( item.sceneNode );
 				item.ribbonTrail.Dispose();
 				item.sceneNode2.Dispose();
 				item.sceneNode.Dispose();

@@ -288,14 +288,17 @@ namespace Engine.MapSystem
 						string text = string.Format( "StaticLightingManager: Read data from file \"{0}\" failed ({1}).",
 							fileName, e.Message );
 						// In the game a bad file stops the map from loading. In the editor it only
-						// warns, and the slices allocated above stay in place.
+						// warns and drops the slices allocated above, as for a missing file.
 						if( !EntitySystemWorld.Instance.IsEditor() )
 						{
 							Log.Error( text );
 							return false;
 						}
 						else
+						{
 							Log.Warning( text );
+							irradianceVolumeRealData = null;
+						}
 					}
 				}
 				else
@@ -541,9 +544,9 @@ namespace Engine.MapSystem
 				if( enable == value )
 					return;
 
-				// Enabling needs at least one calculated lightmap. _ApplyDataAfterCalculation sets
-				// the field directly and skips this check.
-				if( value && calculatedLightmapCount == 0 )
+				// Enabling needs calculated data: lightmaps or an irradiance volume (IsCalculated).
+				// _ApplyDataAfterCalculation sets the field directly and skips this check.
+				if( value && !IsCalculated() )
 				{
 					Log.Warning( "Static lighting has not been calculated." );
 					return;
@@ -819,8 +822,9 @@ namespace Engine.MapSystem
 				if( lightmaps2 == null )
 					CreateNotSavedLightmapTextures();
 
-				// An index out of range returns null instead of throwing.
-				if( textureNumber >= 0 && textureNumber < lightmaps2.Count )
+				// An index out of range, or no textures while the device is lost, returns null
+				// instead of throwing.
+				if( lightmaps2 != null && textureNumber >= 0 && textureNumber < lightmaps2.Count )
 					return lightmaps2[ textureNumber ];
 
 				return null;

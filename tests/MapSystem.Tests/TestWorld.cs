@@ -26,10 +26,19 @@ namespace MapSystem.Tests
 			get { return Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Data" ); }
 		}
 
+		static string UserDirectory = Path.Combine( Path.GetTempPath(), "MapSystemTestsUser" );
+
+		// Each run starts without the caches that an earlier run left.
+		static TestWorld()
+		{
+			if( Directory.Exists( UserDirectory ) )
+				Directory.Delete( UserDirectory, true );
+		}
+
 		public static void Start( WorldSimulationTypes simulationType = WorldSimulationTypes.Single,
 			EngineApp.ApplicationTypes applicationType = EngineApp.ApplicationTypes.Simulation )
 		{
-			VirtualFileSystem.Init( DataDirectory, Path.Combine( Path.GetTempPath(), "MapSystemTestsUser" ) );
+			VirtualFileSystem.Init( DataDirectory, UserDirectory );
 			new EngineApp( applicationType );
 			new PhysicsWorld();
 			new SoundWorld();

@@ -5,6 +5,7 @@
 //   type = Fog            (the entity type's name)
 //   uin = 12              (the UIN at save time; references to the entity are written as it)
 //   name = ...            (when not empty)
+//   relationships = 3 4   (the UINs of the related entities, when there are any)
 //   ...the [FieldSerialize] fields and what OnSave writes...
 //   entity                (one block per child entity, same layout)
 //   {
@@ -155,6 +156,13 @@ namespace Engine.EntitySystem
 				{
 					Entity entity = parentsFirst[ n ].Key;
 					entity.loadingTextBlock = parentsFirst[ n ].Value;
+					foreach( string uin in entity.loadingTextBlock.GetAttribute( "relationships" ).Split( new char[] { ' ' },
+						StringSplitOptions.RemoveEmptyEntries ) )
+					{
+						Entity related = GetLoadingEntityBySerializedUIN( uint.Parse( uin ) );
+						if( related != null )
+							entity.AddRelationship( related );
+					}
 					entity.deserialization = true;
 					ok = entity.OnLoad( entity.loadingTextBlock );
 					entity.deserialization = false;
@@ -229,6 +237,9 @@ namespace Engine.EntitySystem
 			block.SetAttribute( "uin", entity.UIN.ToString() );
 			if( entity.Name != "" )
 				block.SetAttribute( "name", entity.Name );
+			if( entity.relationships.Count != 0 )
+				block.SetAttribute( "relationships", string.Join( " ", entity.relationships.ConvertAll(
+					delegate( Entity related ) { return related.UIN.ToString(); } ).ToArray() ) );
 			entity.OnSave( block );
 
 			foreach( Entity child in entity.children )

@@ -116,18 +116,27 @@ namespace Engine.Renderer
 
 	public enum RenderSystemEvents { DeviceLost, DeviceRestored, ContextDestroyed }
 
-	// A render system without shader support and without a device to lose.
+	// A render system without shader support. The host loses and restores its device (as a window switch does).
 	public class RenderSystem
 	{
 		public static readonly RenderSystem Instance = new RenderSystem();
 
+		bool deviceLost;
+
 		public delegate void RenderSystemEventDelegate( RenderSystemEvents e );
 		public event RenderSystemEventDelegate RenderSystemEvent;
+
+		public void _SetDeviceLost( bool lost )
+		{
+			deviceLost = lost;
+			if( RenderSystemEvent != null )
+				RenderSystemEvent( lost ? RenderSystemEvents.DeviceLost : RenderSystemEvents.DeviceRestored );
+		}
 
 		public bool HasShaderModel2() { return false; }
 		public bool HasShaderModel3() { return false; }
 		public bool IsDirect3D() { return false; }
-		public bool IsDeviceLost() { return false; }
+		public bool IsDeviceLost() { return deviceLost; }
 		public bool IsDepthShadowmapSupported() { return false; }
 	}
 }

@@ -235,6 +235,8 @@ namespace Engine.Renderer
 		public object _InternalUserData;
 		public int _MapWalkGetSceneObjectsCounter;
 		public bool Visible = true;
+		// The irradiance volume cell the node was last drawn with (a copy of its lights and powers).
+		public _IrradianceVolumeCellLightsInfo IrradianceVolumeLights;
 
 		public SceneNode()
 		{
@@ -348,6 +350,12 @@ namespace Engine.Renderer
 			}
 			if( added )
 				camera.VisibleSceneNodes.Add( this );
+			if( added && useIrradianceVolume )
+			{
+				IrradianceVolumeLights = irradianceVolumeLights;
+				IrradianceVolumeLights.Lights = (IntPtr[])irradianceVolumeLights.Lights.Clone();
+				IrradianceVolumeLights.Powers = (float[])irradianceVolumeLights.Powers.Clone();
+			}
 			return added;
 		}
 

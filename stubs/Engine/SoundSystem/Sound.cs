@@ -73,6 +73,8 @@ namespace Engine.SoundSystem
 	{
 		static SoundWorld instance;
 		List<VirtualChannel> channels = new List<VirtualChannel>();
+		// Sounds created so far by name and mode: each is read from its file once.
+		Dictionary<string, Sound> sounds = new Dictionary<string, Sound>();
 
 		// The host creates the world; it becomes the instance.
 		public SoundWorld()
@@ -101,9 +103,12 @@ namespace Engine.SoundSystem
 		}
 
 		// Null when the file does not exist. The length is read from a WAV header; other formats are
-		// not decoded and get length 0.
+		// not decoded and get length 0. A sound already created with the same name and mode is given back.
 		public Sound SoundCreate( string name, SoundMode mode )
 		{
+			Sound sound;
+			if( name != null && sounds.TryGetValue( name + "|" + mode, out sound ) )
+				return sound;
 			if( string.IsNullOrEmpty( name ) || !VirtualFile.Exists( name ) )
 				return null;
 			float length = 0;
@@ -133,7 +138,9 @@ namespace Engine.SoundSystem
 					}
 				}
 			}
-			return new Sound( name, mode, length );
+			sound = new Sound( name, mode, length );
+			sounds[ name + "|" + mode ] = sound;
+			return sound;
 		}
 
 		public VirtualChannel SoundPlay( Sound sound, ChannelGroup group, float priority, bool paused )
