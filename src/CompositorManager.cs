@@ -343,7 +343,8 @@ namespace Engine.MapSystem
 					}
 				}
 
-				if( viewportAppliedCompositors != null && viewportAppliedCompositors.Count == 0 )
+				// This tests the whole dictionary, not the viewport's own set.
+				if( viewportAppliedCompositorsBySelf.Count == 0 )
 					viewportAppliedCompositorsBySelf.Remove( viewport );
 			}
 		}
