@@ -98,12 +98,6 @@ namespace Engine.EntitySystem
 			get { return setDeleted; }
 		}
 
-		[Browsable( false )]
-		public bool IsDestroyed
-		{
-			get { return destroyed; }
-		}
-
 		/// <summary>
 		/// Whether the entity is written when its parent is saved.
 		/// </summary>

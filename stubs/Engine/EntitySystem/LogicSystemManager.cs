@@ -14,11 +14,6 @@ namespace Engine.EntitySystem
 		[FieldSerialize( "scripts" )]
 		List<string> scripts = new List<string>();
 
-		public List<string> Scripts
-		{
-			get { return scripts; }
-		}
-
 		public bool IsExistsScriptsForCompiling()
 		{
 			return scripts.Count != 0;

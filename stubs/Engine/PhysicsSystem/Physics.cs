@@ -22,7 +22,6 @@ namespace Engine.PhysicsSystem
 		internal List<Body> bodies = new List<Body>();
 		// contactGroups[ a, b ]: shapes of groups a and b touch, and a cast in group a sees group b
 		bool[ , ] contactGroups = new bool[ 32, 32 ];
-		string[] contactGroupNames = new string[ 32 ];
 
 		public class MaterialNameEditor : UITypeEditor
 		{
@@ -47,14 +46,9 @@ namespace Engine.PhysicsSystem
 		public int DefaultDynamicContactGroup { get; set; }
 		public int NoContactGroup { get; set; }
 
+		// Names only serve the physics engine's debugging.
 		public void SetContactGroupName( int group, string name )
 		{
-			contactGroupNames[ group ] = name;
-		}
-
-		public string GetContactGroupName( int group )
-		{
-			return contactGroupNames[ group ];
 		}
 
 		// Switches the group's contacts with every group, itself included.
@@ -68,11 +62,6 @@ namespace Engine.PhysicsSystem
 		{
 			contactGroups[ group1, group2 ] = enable;
 			contactGroups[ group2, group1 ] = enable;
-		}
-
-		public bool IsContactGroupsContactable( int group1, int group2 )
-		{
-			return contactGroups[ group1, group2 ];
 		}
 
 		public Body CreateBody()

@@ -13,23 +13,8 @@ namespace Engine.Utils
 	/// </summary>
 	public class EditorLimitsRangeAttribute : Attribute
 	{
-		float min;
-		float max;
-
 		public EditorLimitsRangeAttribute( float min, float max )
 		{
-			this.min = min;
-			this.max = max;
-		}
-
-		public float Min
-		{
-			get { return min; }
-		}
-
-		public float Max
-		{
-			get { return max; }
 		}
 	}
 
@@ -45,16 +30,8 @@ namespace Engine.Utils
 	/// </summary>
 	public class ExtendedFunctionalityDescriptorAttribute : Attribute
 	{
-		string typeName;
-
 		public ExtendedFunctionalityDescriptorAttribute( string typeName )
 		{
-			this.typeName = typeName;
-		}
-
-		public string TypeName
-		{
-			get { return typeName; }
 		}
 	}
 
