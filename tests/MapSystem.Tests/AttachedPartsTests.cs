@@ -202,5 +202,18 @@ namespace MapSystem.Tests
 			Bone hand = ( (MapObjectAttachedMesh)rig.AttachedObjects[ 0 ] ).MeshObject.Skeleton.GetBone( "hand" );
 			Assert.True( hand.Position.Equals( new Vec3( 0, 0, 7f / 3 ), .001f ) );
 		}
+
+		// A part block name that names no kind of part fails the whole type.
+		[Fact]
+		public void UnknownPartBlockFailsTheType()
+		{
+			TestWorld.Start();
+			string realFileName = VirtualFileSystem.GetRealPathByVirtual( "user:Unknown.type" );
+			Directory.CreateDirectory( Path.GetDirectoryName( realFileName ) );
+			File.WriteAllText( realFileName, "type UnknownPartBox\n{\n\tclass = MapObject\n\tattachedObjects\n\t{\n" +
+				"\t\thelper\n\t\t{\n\t\t\talias = tip\n\t\t}\n\t\tbanana\n\t\t{\n\t\t}\n\t}\n}\n" );
+			Assert.False( EntityTypes.Instance.LoadTypesFromFile( "user:Unknown.type" ) );
+			Assert.Null( EntityTypes.Instance.GetByName( "UnknownPartBox" ) );
+		}
 	}
 }

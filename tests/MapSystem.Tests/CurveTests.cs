@@ -80,5 +80,22 @@ namespace MapSystem.Tests
 			// Two lines join the three points, then the curve's segments follow.
 			Assert.Equal( curve.Position, camera.DebugGeometry.Lines[ 2 ].Start );
 		}
+
+		// A curve that holds only itself stays at its own place, and the editor draws no curve for it.
+		[Fact]
+		public void CurveOfOnePointStaysAtItsPlace()
+		{
+			TestWorld.LoadMap( "OnePoint", "type = TestMap\nentity\n{\n\ttype = MapCurve\n\tname = Curve\n\tposition = 1 2 3\n}\n",
+				WorldSimulationTypes.Editor, Engine.EngineApp.ApplicationTypes.MapEditor );
+			MapCurve curve = TestWorld.Find<MapCurve>( "Curve" );
+			Assert.Equal( new Range( 0, 0 ), curve.GetCurveTimeRange() );
+			Assert.Equal( curve.Position, curve.CalculateCurvePointByCoefficient( .5f ) );
+			Assert.True( curve.Rotation.Equals( curve.CalculateCurveRotationByTime( 3 ), .001f ) );
+			Camera camera = RendererWorld.Instance.DefaultCamera;
+			camera.Position = new Vec3( 1, -10, 3 );
+			camera.Direction = Vec3.YAxis;
+			RendererWorld.Instance.RenderFrame( .1f );
+			Assert.Empty( camera.DebugGeometry.Lines );
+		}
 	}
 }

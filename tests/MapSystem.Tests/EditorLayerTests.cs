@@ -47,5 +47,19 @@ namespace MapSystem.Tests
 			Assert.Same( root, b1.EditorLayer );
 			Assert.True( a1.Visible );
 		}
+
+		// A layer with an empty name keeps its objects through save and load and shows as "(Empty name)".
+		[Fact]
+		public void EmptyNamedLayerKeepsItsObjects()
+		{
+			Map map = TestWorld.LoadMap( "EmptyLayer", "type = TestMap\n" + Box( "b", "Root Layer" ),
+				WorldSimulationTypes.Editor, EngineApp.ApplicationTypes.MapEditor );
+			TestWorld.Find<MapObject>( "b" ).EditorLayer = new Map.EditorLayer( map.RootEditorLayer );
+			MapSystemWorld.MapSave( "Maps/Test/EmptyLayerSaved.map" );
+			Assert.True( MapSystemWorld.LoadMapAsync( "Maps/Test/EmptyLayerSaved.map" ) );
+			Map.EditorLayer layer = Map.Instance.RootEditorLayer.Children[ 0 ];
+			Assert.Same( layer, TestWorld.Find<MapObject>( "b" ).EditorLayer );
+			Assert.Equal( "(Empty name)", layer.ToString() );
+		}
 	}
 }

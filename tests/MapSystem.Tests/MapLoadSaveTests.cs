@@ -2,6 +2,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Engine;
 using Engine.EntitySystem;
+using Engine.FileSystem;
 using Engine.MapSystem;
 using Engine.MathEx;
 using Engine.Renderer;
@@ -83,6 +84,20 @@ namespace MapSystem.Tests
 		{
 			return Regex.Replace( File.ReadAllText( TestWorld.DataDirectory + "/Maps/Test/Saved.map" ),
 				"(uin|logicSystemManager) = \\d+", "" );
+		}
+
+		// A file that is no text block, or whose root is no map, loads no map.
+		[Fact]
+		public void BadMapFilesLoadNoMap()
+		{
+			TestWorld.Start();
+			string realFileName = VirtualFileSystem.GetRealPathByVirtual( "Maps/Test/Bad.map" );
+			Directory.CreateDirectory( Path.GetDirectoryName( realFileName ) );
+			File.WriteAllText( realFileName, "type = TestMap\n{\n" );
+			Assert.False( MapSystemWorld.LoadMapAsync( "Maps/Test/Bad.map" ) );
+			File.WriteAllText( realFileName, "type = LogicSystemManager\n" );
+			Assert.False( MapSystemWorld.LoadMapAsync( "Maps/Test/Bad.map" ) );
+			Assert.Null( Map.Instance );
 		}
 	}
 }

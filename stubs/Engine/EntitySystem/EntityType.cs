@@ -138,7 +138,7 @@ namespace Engine.EntitySystem
 
 		/// <summary>
 		/// Reads every .type file of the data folder (with subfolders), then adds the built-in
-		/// types World and LogicSystemManager unless a file defines them.
+		/// type World unless a file defines it.
 		/// </summary>
 		internal EntityTypes()
 		{
@@ -154,8 +154,6 @@ namespace Engine.EntitySystem
 
 			if( GetByName( "World" ) == null )
 				ManualCreateType( "World", typeof( World ) );
-			if( GetByName( "LogicSystemManager" ) == null )
-				ManualCreateType( "LogicSystemManager", typeof( LogicSystemManager ) );
 		}
 
 		public static EntityTypes Instance
