@@ -439,7 +439,10 @@ namespace Engine.MapSystem
 
 			//update UserData
 			if( meshObject != null )
+			{
 				meshObject.UserData = newOwner;
+				MapObject.AssociateSceneNodeWithMapObject( sceneNode, newOwner );
+			}
 
 			UpdateCollisionBody();
 
@@ -500,7 +503,9 @@ namespace Engine.MapSystem
 		{
 			linkBonesToBodies = null;
 			DestroyCollisionBody();
-			DestroyMeshAndSceneNode();
+			// Only destroy and delete (true) free the mesh; a plain detach keeps it for the next owner.
+			if( applicationExit )
+				DestroyMeshAndSceneNode();
 
 			if( !applicationExit && Owner.IsPostCreated )
 				Owner.RecalculateMapBounds();

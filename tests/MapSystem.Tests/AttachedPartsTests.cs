@@ -160,6 +160,17 @@ namespace MapSystem.Tests
 			mesh.MeshName = "";
 			Assert.Null( mesh.CollisionBody );
 
+			// A mesh part moved to another map object takes its mesh along, to the new owner's place.
+			MapObject rig = TestWorld.Find<MapObject>( "rig" );
+			MapObjectAttachedMesh moved = new MapObjectAttachedMesh();
+			moved.MeshName = "Parts/Box.mesh";
+			box.Attach( moved );
+			box.Detach( moved );
+			rig.Attach( moved );
+			Assert.Same( rig, moved.MeshObject.UserData );
+			Assert.Same( rig, MapObject.GetMapObjectBySceneNode( moved.SceneNode ) );
+			Assert.Equal( rig.Position, moved.SceneNode.Position );
+
 			// A burst that waits for its StartTime goes off once the time has passed.
 			MapObjectAttachedParticle burst = new MapObjectAttachedParticle();
 			burst.ParticleName = "Parts/Burst.particle";

@@ -31,8 +31,8 @@ namespace MapSystem.Tests
 				Entity( 4, "Zone", "C", "0 10 0", "\tscale = 10 10 10\n" ) +
 				Entity( 5, "Portal", "AB", "5 0 0", "\tscale = 1 4 4\n" ) +
 				Entity( 6, "Occluder", "wall", "2 0 0", "\tscale = 1 6 6\n\tactive = False\n" ) +
-				Entity( 7, "StaticMesh", "inB", "10 0 0", "\tmeshName = Box\n" ) +
-				Entity( 8, "StaticMesh", "inC", "4 7 0", "\tmeshName = Box\n" ) );
+				Entity( 7, "StaticMesh", "inB", "10 0 0", "\tmeshName = Box.mesh\n" ) +
+				Entity( 8, "StaticMesh", "inC", "4 7 0", "\tmeshName = Box.mesh\n" ) );
 			Camera camera = RendererWorld.Instance.DefaultCamera;
 			camera.Position = new Vec3( -4, 0, 0 );
 			camera.Direction = new Vec3( 1, 0, 0 );

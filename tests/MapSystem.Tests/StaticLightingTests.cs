@@ -23,7 +23,7 @@ namespace MapSystem.Tests
 		static StaticLightingManager LoadInEditor()
 		{
 			TestWorld.Start();
-			Mesh box = MeshManager.Instance.Load( "Box" );
+			Mesh box = MeshManager.Instance.Load( "Box.mesh" );
 			Mesh litBox = MeshManager.Instance.CreateManual( "LitBox" );
 			SubMesh subMesh = litBox.CreateSubMesh();
 			subMesh.VertexData = box.SubMeshes[ 0 ].VertexData;

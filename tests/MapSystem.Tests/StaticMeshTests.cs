@@ -12,17 +12,18 @@ namespace MapSystem.Tests
 		static string SplitMesh( int uin, string name, string position )
 		{
 			return "entity\n{\n\ttype = StaticMesh\n\tuin = " + uin + "\n\tname = " + name + "\n\tposition = " + position +
-				"\n\tscale = 4 4 1\n\tmeshName = Box\n\tsplitGeometry = True\n\tsplitGeometryPieceSize = 2 2 2\n}\n";
+				"\n\tscale = 4 4 1\n\tmeshName = Box.mesh\n\tsplitGeometry = True\n\tsplitGeometryPieceSize = 2 2 2\n}\n";
 		}
 
 		static readonly string map = "type = TestMap\nuin = 1\n" + SplitMesh( 2, "first", "0 0 0" ) + SplitMesh( 3, "second", "10 0 0" );
 
-		static List<string> TileBounds()
+		// Each tile's box and index count.
+		static List<string> Tiles()
 		{
 			List<string> result = new List<string>();
 			foreach( string name in new string[] { "first", "second" } )
 				foreach( StaticMesh.StaticMeshObjectItem item in TestWorld.Find<StaticMesh>( name ).GetStaticMeshObjects() )
-					result.Add( item.StaticMeshObject.Bounds.ToString() );
+					result.Add( item.StaticMeshObject.Bounds.ToString() + " " + item.StaticMeshObject.IndexData.IndexCount );
 			return result;
 		}
 
@@ -38,7 +39,7 @@ namespace MapSystem.Tests
 			Assert.NotNull( mesh.CollisionBody );
 			// The editor's property grid sees the item's own default render queue group as the default.
 			Assert.False( new EntityCustomTypeDescriptor( mesh ).GetProperties()[ "RenderQueueGroup" ].ShouldSerializeValue( mesh ) );
-			List<string> splitBounds = TileBounds();
+			List<string> splitTiles = Tiles();
 
 			mesh.Visible = false;
 			foreach( StaticMesh.StaticMeshObjectItem item in mesh.GetStaticMeshObjects() )
@@ -50,8 +51,13 @@ namespace MapSystem.Tests
 			string marker = Path.Combine( cacheDirectory, "marker" );
 			File.WriteAllText( marker, "" );
 			TestWorld.LoadMap( "SplitMeshes", map );
-			Assert.Equal( splitBounds, TileBounds() );
+			Assert.Equal( splitTiles, Tiles() );
 			Assert.True( File.Exists( marker ) );
+
+			// A tile file that has gone drops the cached tiles: the next load splits afresh.
+			File.Delete( Path.Combine( cacheDirectory, "TileItem00001.mesh" ) );
+			TestWorld.LoadMap( "SplitMeshes", map );
+			Assert.Equal( splitTiles, Tiles() );
 		}
 	}
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's meshes, mesh objects, skeletons and geometry buffers: byte arrays kept and handed back.
-// A mesh file is a text block (written by SaveToFile or by hand); a name that can't be read as one is a 1x1x1 box.
+// A mesh file is a text block (written by SaveToFile or by hand); a name that can't be read as one loads nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -391,7 +391,7 @@ namespace Engine.Renderer
 		/// A mesh file is a text block: "subMesh" blocks (material, unwrappedTexCoordIndex,
 		/// allowCollision, "element" blocks, vertexSize, vertices and indices as base64) and "bone"
 		/// blocks (name, parent, position, rotation). A sub-mesh without vertices, or a file
-		/// without sub-meshes, gets the box geometry; a file that can't be read is the box.
+		/// without sub-meshes, gets the 1x1x1 box geometry; a file that can't be read is null.
 		/// </summary>
 		public Mesh Load( string name )
 		{
@@ -400,31 +400,30 @@ namespace Engine.Renderer
 			Mesh mesh;
 			if( meshes.TryGetValue( name, out mesh ) )
 				return mesh;
+			string error;
+			TextBlock block = TextBlockUtils.LoadFromVirtualFile( name, out error );
+			if( block == null )
+				return null;
 			mesh = new Mesh( name );
 			mesh.loaded = true;
-			string error;
-			TextBlock block = VirtualFile.Exists( name ) ? TextBlockUtils.LoadFromVirtualFile( name, out error ) : null;
-			if( block != null )
+			foreach( TextBlock child in block.Children )
 			{
-				foreach( TextBlock child in block.Children )
+				if( child.Name == "bone" )
 				{
-					if( child.Name == "bone" )
-					{
-						Bone parent = mesh.bones.Find( delegate( Bone b ) { return b.Name == child.GetAttribute( "parent" ); } );
-						mesh.bones.Add( new Bone( child.GetAttribute( "name" ), parent,
-							Vec3.Parse( child.GetAttribute( "position", "0 0 0" ) ),
-							Quat.Parse( child.GetAttribute( "rotation", "0 0 0 1" ) ) ) );
-					}
-					if( child.Name == "subMesh" && !child.IsAttributeExist( "vertices" ) )
-						mesh.AddBoxSubMesh( child.GetAttribute( "material" ) );
-					else if( child.Name == "subMesh" )
-						ReadSubMesh( mesh.CreateSubMesh(), child );
+					Bone parent = mesh.bones.Find( delegate( Bone b ) { return b.Name == child.GetAttribute( "parent" ); } );
+					mesh.bones.Add( new Bone( child.GetAttribute( "name" ), parent,
+						Vec3.Parse( child.GetAttribute( "position", "0 0 0" ) ),
+						Quat.Parse( child.GetAttribute( "rotation", "0 0 0 1" ) ) ) );
 				}
+				if( child.Name == "subMesh" && !child.IsAttributeExist( "vertices" ) )
+					mesh.AddBoxSubMesh( child.GetAttribute( "material" ) );
+				else if( child.Name == "subMesh" )
+					ReadSubMesh( mesh.CreateSubMesh(), child );
 			}
 			if( mesh.SubMeshes.Length == 0 )
 				mesh.AddBoxSubMesh( "" );
 			mesh.UpdateBounds();
-			if( block != null && block.IsAttributeExist( "bounds" ) )
+			if( block.IsAttributeExist( "bounds" ) )
 				mesh.SetBoundsAndRadius( Bounds.Parse( block.GetAttribute( "bounds" ) ), mesh.BoundingSphereRadius );
 			meshes[ name ] = mesh;
 			return mesh;

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Engine.MathEx;
+using Engine.FileSystem;
 
 namespace Engine.Renderer
 {
@@ -163,9 +164,10 @@ namespace Engine.Renderer
 			return new BillboardSet();
 		}
 
+		// A particle file that does not exist loads nothing.
 		public ParticleSystem CreateParticleSystem( string name )
 		{
-			return new ParticleSystem( name );
+			return !string.IsNullOrEmpty( name ) && VirtualFile.Exists( name ) ? new ParticleSystem( name ) : null;
 		}
 
 		public RibbonTrail CreateRibbonTrail()
