@@ -419,7 +419,7 @@ namespace Engine.MapSystem
 						{
 							//update scaling
 							float averageDistance = ( camera.NearClipDistance + camera.FarClipDistance ) / 2;
-							sceneNode.Scale = new Vec3( averageDistance, averageDistance, averageDistance );
+							sceneNode.Scale = meshItem.Scale * averageDistance;
 						}
 
 						//update sky geometry setting
@@ -671,9 +671,14 @@ namespace Engine.MapSystem
 							}
 						}
 					}
-					// Later calls in the frame show only the copy of the camera being rendered.
+					// Later calls in the frame show only the copy of the camera being rendered, in
+					// the item's current colour.
 					else if( !billboardItem.CameraVisibleCheck )
+					{
 						sceneNode.Visible = visible && billboardItem.Alpha != 0;
+						if( sceneNode.Visible )
+							billboardSet.Billboards[ 0 ].Color = billboardItem.Color * billboardItem.Alpha;
+					}
 
 					// With CameraVisibleCheck on, the fade is kept per camera in alphaFade instead
 					// of the shared item Alpha, because the occlusion result from the map differs

@@ -343,8 +343,8 @@ namespace Engine.MapSystem
 					}
 				}
 
-				// This tests the whole dictionary, not the viewport's own set.
-				if( viewportAppliedCompositorsBySelf.Count == 0 )
+				// A viewport left with no compositors of its own is dropped.
+				if( viewportAppliedCompositors != null && viewportAppliedCompositors.Count == 0 )
 					viewportAppliedCompositorsBySelf.Remove( viewport );
 			}
 		}

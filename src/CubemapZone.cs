@@ -798,10 +798,10 @@ namespace Engine.MapSystem
 			PixelFormat pixelFormat = useHDRTexture ? PixelFormat.FLOAT16_RGBA : PixelFormat.R8G8B8A8;
 			Texture.Usage textureUsage = Texture.Usage.Static | Texture.Usage.WriteOnly |
 				Texture.Usage.AutoMipmap;
-			// Six is passed as the mip count and -1 together with AutoMipmap; the faces are filled
-			// by CPU blits in PrecompiledMethodode_UpdateTexture.
+			// A cube texture has a depth of one; -1 mipmaps go together with AutoMipmap. The faces
+			// are filled by CPU blits in PrecompiledMethodode_UpdateTexture.
 			data.texture = TextureManager.Instance.Create( name, Texture.Type.Cubic,
-				new Vec2i( textureSize, textureSize ), 6, -1, pixelFormat, textureUsage );
+				new Vec2i( textureSize, textureSize ), 1, -1, pixelFormat, textureUsage );
 			if( data.texture == null )
 			{
 				Log.Warning( "CubemapZone: PrecompiledMethodData_Create: Unable to create texture." );

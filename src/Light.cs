@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Drawing.Design;
 
 using Engine.EntitySystem;
@@ -279,8 +280,8 @@ namespace Engine.MapSystem
 		/// <summary>
 		/// Older files store the fixed function terms under "attenuationConstant",
 		/// "attenuationLinear" and "attenuationQuadric"; when present they overwrite the values
-		/// read by base.OnLoad. float.Parse uses the current culture and throws on malformed text,
-		/// which aborts the load.
+		/// read by base.OnLoad. They are written with a point, whatever the culture; float.Parse
+		/// throws on malformed text, which aborts the load.
 		/// </summary>
 		protected override bool OnLoad( TextBlock block )
 		{
@@ -289,11 +290,11 @@ namespace Engine.MapSystem
 
 			//when old light format (Ogre)
 			if( block.IsAttributeExist( "attenuationConstant" ) )
-				ffpAttenuationConstantValue = float.Parse( block.GetAttribute( "attenuationConstant" ) );
+				ffpAttenuationConstantValue = float.Parse( block.GetAttribute( "attenuationConstant" ), CultureInfo.InvariantCulture );
 			if( block.IsAttributeExist( "attenuationLinear" ) )
-				ffpAttenuationLinearValue = float.Parse( block.GetAttribute( "attenuationLinear" ) );
+				ffpAttenuationLinearValue = float.Parse( block.GetAttribute( "attenuationLinear" ), CultureInfo.InvariantCulture );
 			if( block.IsAttributeExist( "attenuationQuadric" ) )
-				ffpAttenuationQuadricValue = float.Parse( block.GetAttribute( "attenuationQuadric" ) );
+				ffpAttenuationQuadricValue = float.Parse( block.GetAttribute( "attenuationQuadric" ), CultureInfo.InvariantCulture );
 
 			return true;
 		}

@@ -274,7 +274,7 @@ namespace Engine.MapSystem
 
 					Vec3 last = curveP.CalculateValueByTime( curveTimeRange.Minimum );
 					camera.DebugGeometry.Color = new ColorValue( 1, 1, 0 );
-					for( float n = curveTimeRange.Minimum; n < curveTimeRange.Maximum - step; n += step )
+					for( float n = curveTimeRange.Minimum; n < curveTimeRange.Maximum - step * .5f; n += step )
 					{
 						Vec3 current = curveP.CalculateValueByTime( n + step );
 						camera.DebugGeometry.AddLine( last, current );

@@ -1222,6 +1222,7 @@ namespace Engine.MapSystem
 				physicsModel.Dispose();
 				physicsModel = null;
 			}
+			physicsModelInWorld = false;
 		}
 
 		protected virtual bool OnIsNeedToAttachObjectFromType( MapObjectTypeAttachedObject typeObject )

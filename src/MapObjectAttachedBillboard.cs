@@ -268,6 +268,10 @@ namespace Engine.MapSystem
 				billboardSet = null;
 			}
 
+			// Gives back the owner's timer that SetOwner asked for, as the base does for its own.
+			if( !Owner.IsSetDeleted )
+				Owner.RemoveTimer();
+
 			base.RemoveOwner( skipRegistrationCheck );
 		}
 
@@ -314,10 +318,10 @@ namespace Engine.MapSystem
 					{
 						if( alpha < 1 )
 						{
-							// Alpha moves by the frame step times the velocity. For example, a
-							// velocity of 2 with a step of 0.05 adds 0.1 per tick, so a full fade
+							// Alpha moves by the tick step times the velocity. For example, a
+							// velocity of 3 with a step of 1/30 adds 0.1 per tick, so a full fade
 							// takes ten ticks.
-							alpha += RendererWorld.Instance.FrameRenderTimeStep * fadeVelocity;
+							alpha += Entity.TickDelta * fadeVelocity;
 							if( alpha > 1 )
 								alpha = 1;
 						}
@@ -326,7 +330,7 @@ namespace Engine.MapSystem
 					{
 						if( alpha > 0 )
 						{
-							alpha -= RendererWorld.Instance.FrameRenderTimeStep * fadeVelocity;
+							alpha -= Entity.TickDelta * fadeVelocity;
 							if( alpha < 0 )
 								alpha = 0;
 						}

@@ -129,6 +129,10 @@ namespace Engine.MapSystem
 			if( !skipRegistrationCheck && Owner.IsPostCreated )
 				Owner.RecalculateMapBounds();
 
+			// Gives back the owner's timer that SetOwner asked for, as the base does for its own.
+			if( !Owner.IsSetDeleted )
+				Owner.RemoveTimer();
+
 			base.RemoveOwner( skipRegistrationCheck );
 		}
 

@@ -1030,7 +1030,7 @@ namespace Engine.MapSystem
 					}
 
 					//calculate lightmap size for this mesh object
-					float size2 = MathFunctions.Sqrt( sum3DSpace ) / sum2DSpace * StaticLightingManager.Instance.PixelsPerUnit;
+					float size2 = MathFunctions.Sqrt( sum3DSpace / sum2DSpace ) * StaticLightingManager.Instance.PixelsPerUnit;
 					// Adding 0.9999 before truncating rounds up, so 40.2 becomes 41. The result is
 					// held at 1 or more.
 					int lightmapSize = (int)( size2 + 0.9999f );//add 0.9999 for restore ceil

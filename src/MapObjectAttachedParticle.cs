@@ -207,6 +207,9 @@ namespace Engine.MapSystem
 		internal override void RemoveOwner( bool removeQuickly )
 		{
 			_Destroy( true );
+			// Gives back the owner's timer that SetOwner asked for, as the base does for its own.
+			if( !Owner.IsSetDeleted )
+				Owner.RemoveTimer();
 			base.RemoveOwner( removeQuickly );
 		}
 

@@ -122,7 +122,8 @@ namespace Engine.MapSystem
 		{
 			base.Spawn();
 
-			if( !string.IsNullOrEmpty( soundName ) )
+			// A typeless sound was created in SetOwner already.
+			if( TypeObject != null && !string.IsNullOrEmpty( soundName ) )
 			{
 				// Spawn must run only once per sound.
 				System.Diagnostics.Trace.Assert( sound == null, "sound == null" );

@@ -321,10 +321,9 @@ namespace Engine.MapSystem
 				attachedObject.MeshName = meshName;
 				attachedObject.UseOwnerScale = UseOwnerScale;
 
-				// The mesh object is read before Attach; the common step below may see null here
-				// and then skips shadows and materials.
-				meshObject = attachedObject.MeshObject;
+				// The mesh object is made by Attach, so it is read after it for the common step below.
 				owner.Attach( attachedObject );
+				meshObject = attachedObject.MeshObject;
 				sceneNode = attachedObject.SceneNode;
 			}
 

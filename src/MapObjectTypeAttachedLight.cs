@@ -1,6 +1,7 @@
 #region Using directives
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Drawing.Design;
 using System.Windows.Forms;
 using System.Drawing;
@@ -303,11 +304,11 @@ namespace Engine.MapSystem
 
 			//compatibility
 			if( block.IsAttributeExist( "attenuationConstant" ) )
-				ffpAttenuationConstant = float.Parse( block.GetAttribute( "attenuationConstant" ) );
+				ffpAttenuationConstant = float.Parse( block.GetAttribute( "attenuationConstant" ), CultureInfo.InvariantCulture );
 			if( block.IsAttributeExist( "attenuationLinear" ) )
-				ffpAttenuationLinear = float.Parse( block.GetAttribute( "attenuationLinear" ) );
+				ffpAttenuationLinear = float.Parse( block.GetAttribute( "attenuationLinear" ), CultureInfo.InvariantCulture );
 			if( block.IsAttributeExist( "attenuationQuadric" ) )
-				ffpAttenuationQuadric = float.Parse( block.GetAttribute( "attenuationQuadric" ) );
+				ffpAttenuationQuadric = float.Parse( block.GetAttribute( "attenuationQuadric" ), CultureInfo.InvariantCulture );
 
 			return true;
 		}

@@ -4083,7 +4083,7 @@ namespace Engine.MapSystem
 					string realFileName = VirtualFileSystem.GetRealPathByVirtual( virtualFileName );
 
 					// Internal renderer log messages are muted during the save and always turned
-					// back on afterwards.
+					// back on afterwards, and the temporary mesh is always released.
 					RendererWorld.Instance._EnableInternalLogMessages = false;
 					try
 					{
@@ -4104,9 +4104,8 @@ namespace Engine.MapSystem
 					finally
 					{
 						RendererWorld.Instance._EnableInternalLogMessages = true;
+						mesh.Dispose();
 					}
-
-					mesh.Dispose();
 
 					SubMesh sourceSubMesh = objectItem.SourceSubMesh;
 					tileBlock.SetAttribute( "sourceSubMeshIndex", sourceSubMesh.ParentIndex.ToString() );

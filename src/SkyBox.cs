@@ -37,9 +37,9 @@ namespace Engine.MapSystem
 		public SkyBox()
 			: base()
 		{
-			// The last constructed instance claims the slot, but OnPostCreate only fills it if it
-			// is empty.
-			instance = this;
+			// Only a box made while no other holds the slot claims it; OnPostCreate does the same.
+			if( instance == null )
+				instance = this;
 		}
 
 		public new SkyBoxType Type

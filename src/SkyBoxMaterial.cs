@@ -75,7 +75,7 @@ namespace Engine.MapSystem
             pass.DepthWrite = false;
             pass.SetFogOverride( FogMode.None, new ColorValue( 0, 0, 0 ), 0, 0, 0 );
             TextureUnitState textureUnit = pass.CreateTextureUnitState();
-            textureUnit.SetCubicTextureName( textureName, false );
+            textureUnit.SetCubicTextureName( textureName, true );
             // Clamping stops filtering from blending texels across cube face seams.
             textureUnit.SetTextureAddressingMode( TextureAddressingMode.ClampToEdge );
 

@@ -256,9 +256,10 @@ namespace Engine.MapSystem
 
 		public SkyDome()
 		{
-			// The newest SkyDome becomes the instance at construction, before OnPostCreate decides
-			// whether it builds geometry.
-			instance = this;
+			// Only a sky made while no other holds the instance claims it, before OnPostCreate
+			// decides whether it builds geometry.
+			if( instance == null )
+				instance = this;
 		}
 
 		public SkyDomeType Type
@@ -520,8 +521,8 @@ namespace Engine.MapSystem
 		{
 			base.OnCreate();
 
-			// These setters work only because the constructor has already made this object the
-			// instance.
+			// These setters work only because the constructor has already made this object, or the
+			// sky that was there before it, the instance.
 			Diffuse1Map.Texture = @"Types\Base\SkyDome\DefaultSkyDome.jpg";
 			Diffuse1Map.Tiling = 5;
 			Diffuse1Map.ScrollSpeed = new Vec2( 0.005f, 0 );

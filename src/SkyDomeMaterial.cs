@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Engine.MathEx;
 using Engine.Renderer;
@@ -117,8 +118,8 @@ namespace Engine.MapSystem
 
                         // For example, map 2 with tiling 4 and scroll (0.1, 0) adds "
                         // -DDIFFUSE2_MAP_TILING=4 -DDIFFUSE2_MAP_SCROLL_SPEED=float2(0.1,0)".
-                        sb.AppendFormat( " -DDIFFUSE{0}_MAP_TILING={1}", mapIndex, mapItem.Tiling );
-                        sb.AppendFormat( " -DDIFFUSE{0}_MAP_SCROLL_SPEED=float2({1},{2})", mapIndex, mapItem.ScrollSpeed.X, mapItem.ScrollSpeed.Y );
+                        sb.AppendFormat( CultureInfo.InvariantCulture, " -DDIFFUSE{0}_MAP_TILING={1}", mapIndex, mapItem.Tiling );
+                        sb.AppendFormat( CultureInfo.InvariantCulture, " -DDIFFUSE{0}_MAP_SCROLL_SPEED=float2({1},{2})", mapIndex, mapItem.ScrollSpeed.X, mapItem.ScrollSpeed.Y );
 
                         // Only maps 2 to 4 carry a blend mode, and the cast relies on them being
                         // AdditionalMapItem. The enum name becomes the shader symbol, such as

@@ -731,9 +731,9 @@ namespace Engine.MapSystem
 						}
 					}
 
-					// Worked example: worldArea 16 gives a square root of 4. With texCoordArea 0.5
-					// and PixelsPerUnit 3.1 this is 4 / 0.5 · 3.1 = 24.8, which rounds up to 25.
-					float size = MathFunctions.Sqrt( worldArea ) / texCoordArea *
+					// Worked example: worldArea 16 with texCoordArea 0.25 gives a square root of 8.
+					// With PixelsPerUnit 3.1 this is 8 · 3.1 = 24.8, which rounds up to 25.
+					float size = MathFunctions.Sqrt( worldArea / texCoordArea ) *
 						StaticLightingManager.Instance.PixelsPerUnit;
 					// Adding .9999 rounds up. A result of 0 or below is clamped to 1, so the
 					// lightmap is always at least one texel.

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.ComponentModel;
 using Engine.MathEx;
@@ -125,8 +126,8 @@ namespace Engine.MapSystem
 						def.AppendFormat( " -DDIFFUSE{0}_MAP", level );
 						pass.CreateTextureUnitState( allowLoadResources ? item.Texture : "" );
 
-						def.AppendFormat( " -DDIFFUSE{0}_MAP_TILING={1}", level, item.Tiling );
-						def.AppendFormat( " -DDIFFUSE{0}_MAP_SCROLL_SPEED=float2({1},{2})",
+						def.AppendFormat( CultureInfo.InvariantCulture, " -DDIFFUSE{0}_MAP_TILING={1}", level, item.Tiling );
+						def.AppendFormat( CultureInfo.InvariantCulture, " -DDIFFUSE{0}_MAP_SCROLL_SPEED=float2({1},{2})",
 							level, item.ScrollSpeed.X, item.ScrollSpeed.Y );
 
 						if( level > 1 )

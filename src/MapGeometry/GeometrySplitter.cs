@@ -145,8 +145,9 @@ static class GeometrySplitter
                         var vec1 = VertexDataAccessor.ReadVec4(v1, offset);
                         var vec2 = VertexDataAccessor.ReadVec4(v2, offset);
                         var vec = vec1 + (vec2 - vec1) * mix;
+                        // Only the direction is normalized; W keeps a tangent's handedness.
                         if (normalize)
-                            vec.Normalize();
+                            vec = new Vec4(vec.ToVec3().GetNormalize(), vec.W);
                         VertexDataAccessor.WriteVec4(vertex, offset, vec);
                     }
                     break;

@@ -8,7 +8,8 @@ namespace MapSystem.Tests
 	public class CameraAttachedObjectTests
 	{
 		// Each camera gets its own mesh, particle and billboard, placed at the item's offset from
-		// the camera and drawn only by that camera; a disposed camera's copies go.
+		// the camera and drawn only by that camera, the billboard in the fade's colour and the sky
+		// mesh scaled to the clip distances; a disposed camera's copies go.
 		[Fact]
 		public void ItemsFollowEachCamera()
 		{
@@ -34,6 +35,10 @@ namespace MapSystem.Tests
 				Assert.Equal( c.Position + new Vec3( 0, 1, 0 ), particle.SceneNode.Position );
 				Assert.Equal( c.Position + new Vec3( 0, 0, 1 ), billboard.SceneNode.Position );
 				Assert.Equal( new Vec2( 2, 2 ), billboard.BillboardSet.DefaultSize );
+				CameraAttachedObject.BillboardItem billboardItem = (CameraAttachedObject.BillboardItem)billboard.Item;
+				Assert.Equal( billboardItem.Color * .4f, billboard.BillboardSet.Billboards[ 0 ].Color );
+				Assert.Equal( new Vec3( 1, 1, 2 ) * ( ( c.NearClipDistance + c.FarClipDistance ) / 2 ),
+					( (CameraAttachedObject.CameraMeshItemData)group.ItemDatas[ 3 ] ).SceneNode.Scale );
 				foreach( Camera other in new Camera[] { camera, second } )
 				{
 					Assert.Equal( other == c, other.VisibleSceneNodes.Contains( mesh.SceneNode ) );

@@ -61,7 +61,7 @@ namespace MapSystem.Tests
 		{
 			TestWorld.LoadMap( "Die", "type = TestMap\nuin = 1\n" );
 			MapObjectType type = (MapObjectType)EntityTypes.Instance.GetByName( "DieGroups" );
-			// Entries added by code: a group above the loaded ones, and an attached sound.
+			// Entries added by code: a group above the loaded ones, an attached sound and an attached mesh.
 			MapObjectCreateMesh group2 = new MapObjectCreateMesh();
 			group2.MeshName = "Parts/Shard.mesh";
 			group2.Group = 2;
@@ -71,6 +71,10 @@ namespace MapSystem.Tests
 			attachedSound.AttachToOwner = true;
 			attachedSound.MinDistance = 5;
 			type.DieObjects.Add( attachedSound );
+			MapObjectCreateMesh attachedMesh = new MapObjectCreateMesh();
+			attachedMesh.MeshName = "Parts/Shard.mesh";
+			attachedMesh.AttachToOwner = true;
+			type.DieObjects.Add( attachedMesh );
 
 			int[] counts = new int[ 3 ];
 			for( int n = 0; n < 40; n++ )
@@ -83,6 +87,8 @@ namespace MapSystem.Tests
 					created.Add( createObject );
 					if( createObject == attachedSound )
 						Assert.Equal( 5, ( (VirtualChannel)createdObject ).MinDistance );
+					if( createObject == attachedMesh )
+						Assert.False( ( (SceneNode)createdObject ).MovableObjects[ 0 ].CastShadows );
 				};
 				obj.SetShouldDelete();
 				counts[ created[ 0 ].Group ]++;

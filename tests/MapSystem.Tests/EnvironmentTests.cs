@@ -53,6 +53,19 @@ namespace MapSystem.Tests
 			RendererWorld.Instance.RenderFrame( .1f );
 			Assert.Equal( FogMode.Exp, scene.FogMode );
 			Assert.Equal( "Sky/Stars_fr.jpg", MaterialTextures( scene.SkyBoxMaterials[ 0 ] )[ 0 ] );
+			// A second sky, such as a preview in the type editor, leaves the map's skies in place.
+			SkyBox skyBox = SkyBox.Instance;
+			SkyDome skyDome = SkyDome.Instance;
+			foreach( string typeName in new string[] { "SkyBox", "SkyDome" } )
+			{
+				Entity preview = Entities.Instance.Create( typeName, Map.Instance );
+				preview.PostCreate();
+				preview.SetDeleted();
+			}
+			TestWorld.Ticks( 1 );
+			Assert.Same( skyBox, SkyBox.Instance );
+			Assert.Same( skyDome, SkyDome.Instance );
+			Assert.NotNull( scene.SkyBoxMaterials );
 			// The editor's property grid states the default the property has.
 			PropertyDescriptor density = new EntityCustomTypeDescriptor( Fog.Instance ).GetProperties()[ "ExpDensity" ];
 			Assert.Contains( "default is " + ( (DefaultValueAttribute)density.Attributes[ typeof( DefaultValueAttribute ) ] ).Value, density.Description );

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using Engine;
 using Engine.EntitySystem;
 using Engine.MapSystem;
@@ -33,6 +35,20 @@ namespace MapSystem.Tests
 			light.Visible = true;
 			light.AllowDynamicLighting = false;
 			Assert.False( renderLight.Visible );
+
+			// The attenuation terms of the old light format are written with a point, whatever the culture.
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo( "de-DE" );
+			try
+			{
+				TestWorld.LoadMap( "OldLight", "type = TestMap\nuin = 1\nentity\n{\n\ttype = Light\n\tuin = 2\n\tname = Lamp\n" +
+					"\tattenuationQuadric = 0.25\n}\n" );
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
+			Assert.Equal( .25f, TestWorld.Find<Light>( "Lamp" )._GetRenderLight().FFPAttenuationQuadric );
 		}
 
 		// The sun is always directional; its billboard sits near the far clip distance in the

@@ -36,7 +36,7 @@ namespace MapSystem.Tests
 
 		// Plays the editor's baker: the given lightmaps, the mesh in the right half of lightmap 0, and a 2x1x1 irradiance
 		// volume (cells 3x3x6, three lights of 3 bytes each) whose second cell has the lamp at full power.
-		static StaticLightingManager.CalculationInputMeshObject Bake( StaticLightingManager manager, params Output[] lightmaps )
+		static List<StaticLightingManager.CalculationInputMeshObject> Bake( StaticLightingManager manager, params Output[] lightmaps )
 		{
 			List<StaticLightingManager.CalculationInputMesh> meshes;
 			List<StaticLightingManager.CalculationInputMeshObject> meshObjects;
@@ -51,7 +51,7 @@ namespace MapSystem.Tests
 				new List<StaticLightingManager.CalculationOutputMeshObject> { placed }, Vec3.Zero, new Vec3i( 2, 1, 1 ), volume,
 				new StaticLightingManager.IrradianceVolumeLightIndexItem[] { new StaticLightingManager.IrradianceVolumeLightIndexItem(),
 				new StaticLightingManager.IrradianceVolumeLightIndexItem( TestWorld.Find<Light>( "lamp" ) ) } );
-			return meshObjects[ 0 ];
+			return meshObjects;
 		}
 
 		static StaticMeshObject Lit()
@@ -63,8 +63,10 @@ namespace MapSystem.Tests
 		public void BakedLightingReachesMeshesAndLoadsBackInTheGame()
 		{
 			StaticLightingManager manager = LoadInEditor();
-			// The box's six unit faces fill six unit squares of its unwrap: sqrt( 6 ) / 6 * 10 pixels per unit, rounded up.
-			Assert.Equal( new Vec2i( 5, 5 ), Bake( manager, new Output( new Vec2i( 2, 2 ), new byte[ 12 ] ) ).LightmapSize );
+			// The static mesh's and the crate's six unit faces each fill six unit squares of the unwrap: 10 pixels per unit.
+			List<StaticLightingManager.CalculationInputMeshObject> meshObjects = Bake( manager, new Output( new Vec2i( 2, 2 ), new byte[ 12 ] ) );
+			Assert.Equal( new Vec2i( 10, 10 ), meshObjects[ 0 ].LightmapSize );
+			Assert.Equal( new Vec2i( 10, 10 ), meshObjects[ 1 ].LightmapSize );
 			Vec4 placement = new Vec4( .5f, 0, .5f, 1 );
 			Assert.NotNull( Lit().Lightmap );
 			Assert.Equal( placement, Lit().LightmapTexCoordTransform );
